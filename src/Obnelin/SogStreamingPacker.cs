@@ -183,7 +183,7 @@ namespace Obnelin
                     // already loaded are not destroyed on this path.
                     if (tU == null || tL == null || tQ == null || tS == null || tSH == null) return list;
                     
-                    var pL = tL.GetPixels32(), pU = tU.GetPixels32(), pQ = tQ.GetPixels32(), pS = tS.GetPixels32(), pSH = tSH.GetPixels32();
+                    Color32[] pL = tL.GetPixels32(), pU = tU.GetPixels32(), pQ = tQ.GetPixels32(), pS = tS.GetPixels32(), pSH = tSH.GetPixels32();
                     
                     Vector3 minPos = new Vector3(meta.means.mins[0], meta.means.mins[1], meta.means.mins[2]);
                     Vector3 maxPos = new Vector3(meta.means.maxs[0], meta.means.maxs[1], meta.means.maxs[2]);
