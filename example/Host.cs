@@ -300,6 +300,7 @@ public class Host
         if (t == typeof(string)) return v;
         if (t.IsEnum) return Enum.Parse(t, v, true);
         if (t == typeof(List<string>)) return v.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+        if (t == typeof(Texture2D)) { var tex = new Texture2D(2, 2); tex.LoadImage(File.ReadAllBytes(v)); return tex; } // an image asset dropped on the field
         return System.Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
     }
 

@@ -42,9 +42,7 @@ public class ColmapAlignerRobust : MonoBehaviour
             return;
         }
 
-        // The ignored count is only the size difference, not the number of unshared names on both
-        // sides.
-        Debug.Log($"<color=green>Alignement basé sur {commonImages.Count} images communes</color> (ignorés : {Mathf.Abs(srcPoses.Count - refPoses.Count)} images non partagées).");
+        Debug.Log($"<color=green>Alignement basé sur {commonImages.Count} images communes</color> (ignorés : {refPoses.Count + srcPoses.Count - 2 * commonImages.Count} images non partagées).");
 
         // 3. Calcul de la Transformation (Procrustes / Umeyama)
         Matrix4x4 transform = CalculateRobustTransform(commonImages, srcPoses, refPoses);
