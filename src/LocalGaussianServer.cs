@@ -84,8 +84,8 @@ public class LocalGaussianServer : MonoBehaviour
                     response.ContentType = "application/octet-stream";
                     // The length must be set before writing to the output stream.
                     response.ContentLength64 = fileBytes.Length;
-                    response.OutputStream.Write(fileBytes, 0, fileBytes.Length);
                     response.StatusCode = 200;
+                    response.OutputStream.Write(fileBytes, 0, fileBytes.Length);
                 }
                 else
                 {
