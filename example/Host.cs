@@ -247,6 +247,13 @@ public class Host
         var p = s.Split(new[] { ' ' }, 2);
         return (p[0], p.Length > 1 ? p[1] : "");
     }
+    // OBJ.MEMBER [ARG]: the object's name may hold spaces ("Main Camera"), so the spec ends at the
+    // first space after its first dot.
+    static (string, string) SplitSpec(string s)
+    {
+        int sp = s.IndexOf(' ', Math.Max(0, s.IndexOf('.')));
+        return sp < 0 ? (s, "") : (s.Substring(0, sp), s.Substring(sp + 1).Trim());
+    }
     static KeyCode Key(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
     static KeyCode Button(string s) => s == "right" || s == "1" ? KeyCode.Mouse1 : s == "middle" || s == "2" ? KeyCode.Mouse2 : KeyCode.Mouse0;
 
@@ -267,7 +274,7 @@ public class Host
 
     void Call(string rest)
     {
-        var (spec, arg) = Split2(rest);
+        var (spec, arg) = SplitSpec(rest);
         var (go, method) = Target(spec);
         foreach (var c in go.GetComponents<Component>())
         {
@@ -283,7 +290,7 @@ public class Host
 
     void Set(string rest)
     {
-        var (spec, value) = Split2(rest);
+        var (spec, value) = SplitSpec(rest);
         var (go, member) = Target(spec);
         foreach (var c in go.GetComponents<Component>())
         {
@@ -343,6 +350,7 @@ public class Host
     {
         var g = t.gameObject;
         var s = $"{indent}{g.name} active={g.activeInHierarchy} scale={F3(t.localScale)}";
+        if (!(t is RectTransform)) s += " position=" + F3(t.position);
         var text = g.GetComponent<TMP_Text>(); if (text != null) s += $" text=\"{text.text}\"";
         var input = g.GetComponent<TMP_InputField>(); if (input != null) s += $" input=\"{input.text}\"";
         var slider = g.GetComponent<SliderManager>()?.mainSlider ?? g.GetComponent<Slider>();

@@ -43,8 +43,7 @@ public class StatsBehaviour : MonoBehaviour
                     // intervals plus a new 30 gives 50.
                     averageFPS = ((averageFPS * frameCount) + currentFPS) / (frameCount + 1);
                     frameCount++;
-                    // currentFPS is cast to int, so the F1 format always shows ".0".
-                    FPSCount.text = string.Format("FPS: {0:F1}\nAvg: {1:F1}", (int)currentFPS, averageFPS);
+                    FPSCount.text = string.Format("FPS: {0:F1}\nAvg: {1:F1}", currentFPS, averageFPS);
                 }
                 else
                 {
