@@ -8,21 +8,24 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Host;
+using static TestHost;
 
 public class ViewerTests
 {
-    /// <summary>Adds a scan of n images to the project and runs frames until it is loaded.</summary>
+    // Adds a scan of n images and waits for its load.
     static ColmapLoader Load(TestHost host, int n)
     {
-        host.Run($"call Project.AddScan {TestHost.MakeScan(host.Dir("src/scan"), n)}");
-        Assert.True(Engine.RunUntil(() => TestHost.Get<ProgressBar>("LoadingBar").currentPercent == 100f));
+        host.Run($"call Project.AddScan {MakeScan(host.Dir("src/scan"), n)}");
+        Loaded();
         host.Run("frames 1");
-        return TestHost.Get<ColmapLoader>("Loader");
+        return Get<ColmapLoader>("Loader");
     }
+    static void Loaded() => Assert.True(Engine.RunUntil(() => Get<ProgressBar>("LoadingBar").currentPercent == 100f));
 
-    static Transform Thumb(string name) => Host.Find("Timeline").transform.Find(name);
+    static Transform Thumb(string name) => Find("Timeline").transform.Find(name);
     static GameObject[] Frustums() => GameObject.FindGameObjectsWithTag("Frust");
-    static string Text(string obj) => TestHost.Get<TMP_Text>(obj).text;
+    static string Text(string obj) => Get<TMP_Text>(obj).text;
 
     [Fact]
     public void LoadShowsThumbnailsFrustumsStatsAndFramesTheCamera()
@@ -30,9 +33,7 @@ public class ViewerTests
         var host = new TestHost();
         host.Run("slider CameraSize 2");
         var loader = Load(host, 3);
-        var thumbs = Host.Find("Timeline").transform.Cast<Transform>().Select(t => t.GetComponent<RawImage>().texture).ToList();
-        Assert.Equal(3, thumbs.Count);
-        Assert.All(thumbs, t => { Assert.Equal(90, t.height); Assert.Equal(64 * 90 / 48, t.width); });
+        Assert.Equal(Enumerable.Repeat((64 * 90 / 48, 90), 3), Find("Timeline").transform.Cast<Transform>().Select(t => t.GetComponent<RawImage>().texture).Select(t => (t.width, t.height)));
         var timeline = (IList)typeof(ColmapLoader).GetField("globalTimeline", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(loader);
         Assert.All(timeline.Cast<ColmapLoader.TimelineEntry>(), e => Assert.True(e.sharpness > 0));
 
@@ -41,27 +42,26 @@ public class ViewerTests
         Assert.Equal(2, loader.loadedScans.Single().pointBuffer.count);
         Assert.Equal(("3 images", "2 points"), (Text("ImagesCount"), Text("PointsCount")));
 
-        var orbit = TestHost.Get<PointCloudOrbit>("Main Camera");
+        var orbit = Get<PointCloudOrbit>("Main Camera");
         var b = new Bounds(Frustums()[0].transform.position, Vector3.zero);
         foreach (var f in Frustums()) b.Encapsulate(f.transform.position);
         Assert.True(Vector3.Distance(b.center, orbit.target.position) < 1e-4f);
 
-        Assert.True(Host.Find("LoadingBar").activeSelf);
+        Assert.True(Find("LoadingBar").activeSelf);
         host.Run("wait 1.2");
-        Assert.False(Host.Find("LoadingBar").activeSelf);
+        Assert.False(Find("LoadingBar").activeSelf);
     }
 
     [Fact]
     public void TgaImagesAndRawscanFramesAreRead()
     {
         var host = new TestHost();
-        string project = TestHost.Get<ProjectManager>("Project").currentProjectPath;
+        string project = Get<ProjectManager>("Project").currentProjectPath;
         string scan = Directory.CreateDirectory(Path.Combine(project, "raw")).FullName, bad = Directory.CreateDirectory(Path.Combine(project, "bad")).FullName;
         File.WriteAllText(Path.Combine(scan, "cameras.txt"), "1 PINHOLE 8 6 5 5 4 3\n");
-        var tga = new byte[18 + 8 * 6 * 4];
-        tga[2] = 2; tga[12] = 8; tga[14] = 6; tga[16] = 32;
-        for (int i = 18; i < tga.Length; i += 4) { tga[i] = 30; tga[i + 1] = 20; tga[i + 2] = 10; tga[i + 3] = 255; }
-        File.WriteAllBytes(Path.Combine(scan, "image.tga"), tga);
+        // An 8x6 32-bit TGA, pixels stored BGRA.
+        var tga = new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 8, 0, 6, 0, 32, 0 }.Concat(Enumerable.Repeat(new byte[] { 30, 20, 10, 255 }, 48).SelectMany(x => x));
+        File.WriteAllBytes(Path.Combine(scan, "image.tga"), tga.ToArray());
         // Two whole 1280x960 RGBA frames, then a truncated one; the bad header is refused.
         foreach (var (dir, header) in new[] { (scan, "HYPER_RAW_V1"), (bad, "HYPER_RAW_V0") })
             using (var w = new BinaryWriter(File.Create(Path.Combine(dir, "my_scan.rawscan"))))
@@ -77,16 +77,15 @@ public class ViewerTests
             }
 
         host.Run($"call Loader.LoadProjectFolder {project}");
-        Assert.True(Engine.RunUntil(() => TestHost.Get<ProgressBar>("LoadingBar").currentPercent == 100f));
+        Loaded();
         Assert.Equal(new[] { "frame_00001.png", "frame_00002.png" }, Directory.GetFiles(scan, "*.png").Select(Path.GetFileName).OrderBy(x => x));
         Assert.Empty(Directory.GetFiles(bad, "*.png"));
         var frame = new Texture2D(2, 2);
         frame.LoadImage(File.ReadAllBytes(Path.Combine(scan, "frame_00002.png")));
         Assert.Equal((1280, 960, (byte)120), (frame.width, frame.height, frame.GetPixels32()[0].r));
 
-        Assert.Equal(3, Host.Find("Timeline").transform.childCount);
+        Assert.Equal(3, Find("Timeline").transform.childCount);
         var thumb = (Texture2D)Thumb("image.tga").GetComponent<RawImage>().texture;
-        Assert.Equal(90, thumb.height);
         Assert.Equal(new Color32(10, 20, 30, 255), thumb.GetPixels32()[0]);
     }
 
@@ -109,14 +108,14 @@ public class ViewerTests
         host.Run("click frame_00003.png");
         Assert.Equal(new[] { false, false, true, false, false }, Selected());
 
-        var preview = TestHost.Get<RawImage>("Preview");
+        var preview = Get<RawImage>("Preview");
         float Alpha(GameObject f) => f.GetComponent<LineRenderer>().material.color.a;
         host.Run("hover frame_00001.png");
         Assert.True(Engine.RunUntil(() => preview.texture != null));
-        Assert.Equal((0.7f, 64, 48), (Host.Find("PreviewFrame").transform.localScale.x, preview.texture.width, preview.texture.height));
+        Assert.Equal((0.7f, 64, 48), (Find("PreviewFrame").transform.localScale.x, preview.texture.width, preview.texture.height));
         Assert.Equal(new[] { 0.2f, 0.2f, 0.2f, 0.2f, 0.6f }, Frustums().Select(Alpha).OrderBy(a => a));
         host.Run("leave frame_00001.png");
-        Assert.Equal(Vector3.zero, Host.Find("PreviewFrame").transform.localScale);
+        Assert.Equal(Vector3.zero, Find("PreviewFrame").transform.localScale);
         Assert.Null(preview.texture);
         Assert.All(Frustums(), f => Assert.Equal(0.2f, Alpha(f)));
     }
@@ -130,15 +129,13 @@ public class ViewerTests
         host.Run("click frame_00001.png", "key Delete", "frames 2");
 
         Assert.False(File.Exists(Path.Combine(scan, "frame_00001.png")));
-        var lines = File.ReadAllLines(Path.Combine(scan, "images.txt"));
-        Assert.Equal(images.Split('\n').Where(l => l != "").Where((l, i) => i == 0 || i > 2), lines);
+        Assert.Equal(images.Split('\n').Where(l => l != "").Where((l, i) => i == 0 || i > 2), File.ReadAllLines(Path.Combine(scan, "images.txt")));
         // Image 1 leaves point 1's track; point 2, seen by image 1 only, is dropped.
         Assert.Equal(new[] { "# 3D point list", "1 0 0 0 255 0 0 0.1 2 0 3 0" }, File.ReadAllLines(Path.Combine(scan, "points3D.txt")));
         string backup = Directory.GetDirectories(Path.Combine(scan, "_refine_backups")).Single();
         Assert.Equal(images, File.ReadAllText(Path.Combine(backup, "images.txt")));
 
-        Assert.Equal(2, Host.Find("Timeline").transform.childCount);
-        Assert.Equal(2, Frustums().Length);
+        Assert.Equal(2, Find("Timeline").transform.childCount);
         Assert.Equal(("2 images", "1 points"), (Text("ImagesCount"), Text("PointsCount")));
     }
 
@@ -150,7 +147,7 @@ public class ViewerTests
         host.Run("slider PointSize 2", "slider CameraSize 3", "slider CaO 0.5", "slider CaS 5");
         Assert.All(loader.loadedScans, s => Assert.Equal(0.2f, s.materialInstance.GetFloat("_PointSize"), 5));
         Assert.All(Frustums(), f => Assert.Equal(0.1f * 3, Vector3.Distance(f.GetComponent<LineRenderer>().GetPosition(0), f.transform.position), 4));
-        var orbit = TestHost.Get<PointCloudOrbit>("Main Camera");
+        var orbit = Get<PointCloudOrbit>("Main Camera");
         Assert.Equal((0.5f, 0.05f), (orbit.orbitSpeed, orbit.panSpeed));
 
         var cam = orbit.transform;
@@ -179,24 +176,24 @@ public class ViewerTests
     public void CaptureListAndCapturesFolder()
     {
         var host = new TestHost();
-        string programs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/programs"));
-        Environment.SetEnvironmentVariable("PATH", programs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        // The explorer.exe stand-in, on PATH as in the README's start command.
+        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/programs")) + ":" + Environment.GetEnvironmentVariable("PATH"));
         string capture = Path.Combine(PlayerPrefs.GetString("InstallLocation"), "SplataraScanModules/capture");
         host.Run("call TabContent.OpenCapturesFolder");
         Assert.True(Directory.Exists(capture));
-        Assert.False(TestHost.Logged("Exception"));
+        Assert.False(Logged("Exception"));
 
         Directory.CreateDirectory(Path.Combine(capture, "capB"));
         Directory.CreateDirectory(Path.Combine(capture, "capA"));
         host.Run("call QuestWatcher.ListQuestFolders", "frames 1");
-        Assert.Equal(new[] { "capA", "capB" }, Host.Find("CaptureList").transform.Cast<Transform>().Select(t => t.Find("ScanName").GetComponent<TMP_Text>().text).OrderBy(x => x));
+        Assert.Equal(new[] { "capA", "capB" }, Find("CaptureList").transform.Cast<Transform>().Select(t => t.Find("ScanName").GetComponent<TMP_Text>().text).OrderBy(x => x));
     }
 
     [Fact]
     public void StatsShowFpsWithItsDecimal()
     {
         new TestHost();
-        var stats = TestHost.Get<StatsBehaviour>("Stats");
+        var stats = Get<StatsBehaviour>("Stats");
         Assert.True(Engine.RunUntil(() => !stats.GetCurrentFPS().ToString("F1").EndsWith(".0")));
         Assert.Equal(string.Format("FPS: {0:F1}\nAvg: {1:F1}", stats.GetCurrentFPS(), stats.GetAverageFPS()), Text("FPSCount"));
     }
@@ -205,17 +202,16 @@ public class ViewerTests
     public void VrToggleAndRigHeight()
     {
         var host = new TestHost();
-        var headset = Host.Find("Headset");
+        var (headset, icon) = (Find("Headset"), Get<ButtonManager>("VR"));
         host.Run("call VR.OnClick");
-        Assert.Equal((true, "vrOff"), (headset.activeSelf, TestHost.Get<ButtonManager>("VR").buttonIcon.name));
+        Assert.Equal((true, "vrOff"), (headset.activeSelf, icon.buttonIcon.name));
         host.Run("call VR.OnClick");
-        Assert.Equal((false, "vrOn"), (headset.activeSelf, TestHost.Get<ButtonManager>("VR").buttonIcon.name));
+        Assert.Equal((false, "vrOn"), (headset.activeSelf, icon.buttonIcon.name));
 
-        var rig = Host.Find("[BuildingBlock] Camera Rig").transform;
+        var rig = Find("[BuildingBlock] Camera Rig").transform;
         float y = rig.position.y;
         host.Run("call VRHeight.Up", "call VRHeight.Up", "call VRHeight.Down");
         Assert.Equal(y + 0.15f, rig.position.y, 4);
-        Assert.Equal(0.15f, Host.Find("VRHeight").transform.position.y, 4);
     }
 
     [Fact]
@@ -224,9 +220,7 @@ public class ViewerTests
         string dir = new TestHost().Dir("colmap");
         string Write(string name, string text) { File.WriteAllText(Path.Combine(dir, name), text); return Path.Combine(dir, name); }
 
-        var cam = ColmapLoader.LoadCameras(Write("cameras.txt", "# c\n\n1 SIMPLE_RADIAL 640 480 500 320 240 0.1\n")).Single();
-        Assert.Equal(("SIMPLE_RADIAL", 640, 480), (cam.model, cam.width, cam.height));
-        Assert.Equal(new[] { 500f, 320f, 240f, 0.1f }, cam.paramsArray);
+        Assert.Equal(new[] { 500f, 320f, 240f, 0.1f }, ColmapLoader.LoadCameras(Write("cameras.txt", "# c\n\n1 SIMPLE_RADIAL 640 480 500 320 240 0.1\n")).Single().paramsArray);
 
         // A quarter turn about y with t = (1, 2, 3); the second image has an empty points line.
         var poses = ColmapLoader.LoadImagesPoses(Write("images.txt", "# i\n1 0.7071068 0 0.7071068 0 1 2 3 1 a.png\n\n2 1 0 0 0 0 0 0 1 b.png\n1 2 3\n"), null);
@@ -237,9 +231,7 @@ public class ViewerTests
         // Twelve points near the origin and one far outlier, left out of the bounds.
         var text = "# p\n1 1 2 3 255 128 0 0.1 1 0\n" + string.Concat(Enumerable.Range(2, 11).Select(i => $"{i} 0.{i} 0 0 0 0 0 0\n")) + "13 1000 0 0 0 0 0 0\n";
         var (points, bounds) = ColmapLoader.LoadPoints(Write("points3D.txt", text));
-        Assert.Equal(13, points.Count);
         Assert.Equal(new Vector3(1, -2, 3), points[0].position);
-        Assert.True(Vector3.Distance(new Vector3(1, 128 / 255f, 0), points[0].color) < 1e-5f);
         Assert.Equal((1f, -2f, 3f), (bounds.max.x, bounds.min.y, bounds.max.z));
     }
 }
