@@ -101,7 +101,7 @@ public class SemanticMasker : MonoBehaviour
             _tokenizer.Load(Path.Combine(streamingFolder, "vocab.json"), Path.Combine(streamingFolder, "merges.txt"));
 
             // On pointe vers le NOUVEAU dossier SAM3
-            string modelsFolder = PlayerPrefs.GetString("InstallLocation") + "SplataraScanModules/SAM3";
+            string modelsFolder = Path.Combine(PlayerPrefs.GetString("InstallLocation"), "SplataraScanModules/SAM3");
 			string vEncPath = Path.Combine(modelsFolder, visionEncoderFileName);
 			string tEncPath = Path.Combine(modelsFolder, textEncoderFileName);
 			string decPath = Path.Combine(modelsFolder, decoderFileName);
