@@ -170,9 +170,7 @@ public class FolderExporter : MonoBehaviour
         try
         {
             CopyDirectory(sourceFolder, actualFolder);
-            // The ProjectManager is looked up on this same object here, whereas the project path
-            // is read from the "Project" object.
-            GetComponent<ProjectManager>().RefreshScansInProject();
+            GameObject.Find("Project").GetComponent<ProjectManager>().RefreshScansInProject();
         }
         catch (Exception ex)
         {

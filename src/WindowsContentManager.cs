@@ -203,11 +203,10 @@ public class WindowsContentManager : MonoBehaviour
             {
                 statusText.text = "Error: " + ex.Message;
                 Debug.LogError(ex);
-                break;
+                return;
             }
         }
 
-        // Reached after an error too, and overwrites the error message shown by the catch.
         statusText.text = "Process Finished !";
         transform.localScale = Vector3.zero;
     }
@@ -408,15 +407,15 @@ public class WindowsContentManager : MonoBehaviour
                         entry.ExtractToFile(destinationPath, true);
                     }
 
-                    // Runs on a worker thread; the queued UI closure captures the variable, so it
-                    // may show a later count than this entry's.
                     currentEntry++;
+                    // Copied into a local so the queued UI callback shows this entry's count.
+                    int current = currentEntry;
 
                     // Update Progress UI
                     float prog = ((float)currentEntry / totalEntries) * 100f;
                     UnityMainThreadDispatcher.Instance().Enqueue(() => {
                         progressBar.currentPercent = prog;
-                        statusText.text = $"Extracting: {prog:F0}% ({currentEntry}/{totalEntries})";
+                        statusText.text = $"Extracting: {prog:F0}% ({current}/{totalEntries})";
                         progressBar.UpdateUI();
                     });
                 }

@@ -10,7 +10,7 @@ using Xunit;
 /// <summary>A host with its own player root, and small COLMAP scans written by the tests.</summary>
 public class TestHost : Host
 {
-    public TestHost() : base(Path.Combine(Path.GetTempPath(), "apptests", Guid.NewGuid().ToString("N"))) { }
+    public TestHost(params string[] modules) : base(Path.Combine(Path.GetTempPath(), "apptests", Guid.NewGuid().ToString("N")), modules) { }
 
     public string Dir(string name) { string d = Path.Combine(Root, name); Directory.CreateDirectory(d); return d; }
 

@@ -282,6 +282,8 @@ namespace UnityEngine
         /// <summary>Empties the scene and sets the player root (Assets, persistent data, prefs).</summary>
         public static void Reset(string root)
         {
+            // The scene of an earlier run is gone: references kept in statics compare equal to null.
+            foreach (var g in Objects) { g.destroyed = true; foreach (var c in g.components) c.destroyed = true; }
             Objects.Clear(); AllBehaviours.Clear(); Invokes.Clear(); pendingDestroy.Clear();
             lock (Log) Log.Clear();
             Root = System.IO.Path.GetFullPath(root);
@@ -303,10 +305,13 @@ namespace UnityEngine
             public override void Send(System.Threading.SendOrPostCallback d, object state) => Post(d, state);
             internal void Run()
             {
-                while (true)
+                // As Unity does, only what was posted before this turn runs now; what these post waits a frame.
+                int count;
+                lock (posted) count = posted.Count;
+                while (count-- > 0)
                 {
                     (System.Threading.SendOrPostCallback d, object s) item;
-                    lock (posted) { if (posted.Count == 0) return; item = posted.Dequeue(); }
+                    lock (posted) item = posted.Dequeue();
                     try { item.d(item.s); } catch (Exception e) { Debug.LogException(e); }
                 }
             }
