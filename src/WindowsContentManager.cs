@@ -201,7 +201,8 @@ public class WindowsContentManager : MonoBehaviour
             }
             catch (Exception ex)
             {
-                statusText.text = "Error: " + ex.Message;
+                // Queued behind the progress updates still waiting, so none of them hides it.
+                UnityMainThreadDispatcher.Instance().Enqueue(() => statusText.text = "Error: " + ex.Message);
                 Debug.LogError(ex);
                 return;
             }

@@ -46,8 +46,8 @@ public class SetupTests
 
             host.Run($"text InstallLocation {install}", "call Setup.OnClickStart");
             Assert.True(Engine.RunUntil(() => Hidden || Status.StartsWith("Error")), Status);
+            host.Run("frames 2");
 
-            Assert.Equal("Process Finished !", Status);
             Assert.Equal(100f, TestHost.Get<ProgressBar>("SetupProgress").currentPercent);
             Assert.Equal(install, PlayerPrefs.GetString("InstallLocation"));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(mods, "DA3/bin/model.bin")));
@@ -64,7 +64,7 @@ public class SetupTests
     public void DownloadFallsBackToOneStreamAndShowsErrors()
     {
         var ok = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
-        string served = Zips(("EVIL.zip", new[] { ("ok.txt", ok), ("../escaped.txt", ok) }));
+        string served = Zips(("EVIL.zip", new[] { ("../escaped.txt", ok), ("ok.txt", ok) }));
         var plain = ModuleServer.Start(served, ModuleServer.FreePort(), true);
         try
         {

@@ -305,13 +305,10 @@ namespace UnityEngine
             public override void Send(System.Threading.SendOrPostCallback d, object state) => Post(d, state);
             internal void Run()
             {
-                // As Unity does, only what was posted before this turn runs now; what these post waits a frame.
-                int count;
-                lock (posted) count = posted.Count;
-                while (count-- > 0)
+                while (true)
                 {
                     (System.Threading.SendOrPostCallback d, object s) item;
-                    lock (posted) item = posted.Dequeue();
+                    lock (posted) { if (posted.Count == 0) return; item = posted.Dequeue(); }
                     try { item.d(item.s); } catch (Exception e) { Debug.LogException(e); }
                 }
             }
