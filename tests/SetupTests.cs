@@ -86,7 +86,7 @@ public class SetupTests
             TestHost.Get<WindowsContentManager>("Setup").modules = new List<WindowsContentManager.ModuleData>
                 { new WindowsContentManager.ModuleData { folderName = "DA3", link = $"http://127.0.0.1:{ModuleServer.FreePort()}/DA3.zip" } };
             host.Run("call Setup.OnClickStart");
-            Assert.True(Engine.RunUntil(() => Status.StartsWith("Error")), Status);
+            Assert.True(Engine.RunUntil(() => Status.StartsWith("Error: ") && !Status.Contains("Archive")), Status);
             host.Run("frames 3");
             Assert.StartsWith("Error: ", Status);
             Assert.False(Hidden);
