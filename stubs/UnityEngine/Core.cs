@@ -282,6 +282,8 @@ namespace UnityEngine
         /// <summary>Empties the scene and sets the player root (Assets, persistent data, prefs).</summary>
         public static void Reset(string root)
         {
+            // The scene of an earlier run is gone: references kept in statics compare equal to null.
+            foreach (var g in Objects) { g.destroyed = true; foreach (var c in g.components) c.destroyed = true; }
             Objects.Clear(); AllBehaviours.Clear(); Invokes.Clear(); pendingDestroy.Clear();
             lock (Log) Log.Clear();
             Root = System.IO.Path.GetFullPath(root);
