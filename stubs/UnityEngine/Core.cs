@@ -303,14 +303,13 @@ namespace UnityEngine
             internal readonly Queue<(System.Threading.SendOrPostCallback, object)> posted = new Queue<(System.Threading.SendOrPostCallback, object)>();
             public override void Post(System.Threading.SendOrPostCallback d, object state) { lock (posted) posted.Enqueue((d, state)); }
             public override void Send(System.Threading.SendOrPostCallback d, object state) => Post(d, state);
+            // Runs what was posted before this frame's turn; what these post waits for the next frame.
             internal void Run()
             {
-                while (true)
-                {
-                    (System.Threading.SendOrPostCallback d, object s) item;
-                    lock (posted) { if (posted.Count == 0) return; item = posted.Dequeue(); }
+                (System.Threading.SendOrPostCallback d, object s)[] items;
+                lock (posted) { items = posted.ToArray(); posted.Clear(); }
+                foreach (var item in items)
                     try { item.d(item.s); } catch (Exception e) { Debug.LogException(e); }
-                }
             }
         }
         static readonly PlayerSyncContext MainThread = new PlayerSyncContext();
