@@ -261,8 +261,8 @@ namespace UnityEngine
             catch (Exception e) { Debug.LogException(e); more = false; }
             if (!more) { Stop(); if (parent != null && !parent.done) parent.Step(); return; }
             object y = routine.Current;
-            if (y is IEnumerator nested) y = Engine.StartCoroutine(owner, nested, this);
-            else if (y is Coroutine child) { if (child.done) { Step(); return; } child.parent = this; }
+            if (y is IEnumerator nested) y = Engine.StartCoroutine(owner, nested);
+            if (y is Coroutine child) { if (child.done) { Step(); return; } child.parent = this; }
             if (y is WaitForSeconds w) resumeAt = Time.time + w.seconds;
             waitingFor = y;
         }
@@ -347,9 +347,9 @@ namespace UnityEngine
             return null;
         }
 
-        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, Coroutine parent = null)
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var c = new Coroutine { owner = owner, routine = routine, parent = parent };
+            var c = new Coroutine { owner = owner, routine = routine };
             owner.coroutines.Add(c);
             c.Step();
             return c;
@@ -461,7 +461,7 @@ namespace UnityEngine
         static GameObject CopyObject(GameObject src, Dictionary<Object, Object> map, bool isRoot)
         {
             var g = new GameObject(isRoot ? src.name + "(Clone)" : src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
-            g.SetActiveSilently(src.activeSelf);
+            if (!src.activeSelf) g.SetActive(false);
             g.tag = src.tag; g.layer = src.layer;
             map[src] = g; map[src.transform] = g.transform;
             g.transform.localPosition = src.transform.localPosition;
@@ -480,8 +480,6 @@ namespace UnityEngine
             foreach (Transform child in src.transform) CopyObject(child.gameObject, map, false).transform.SetParent(g.transform, false);
             return g;
         }
-
-        static void SetActiveSilently(this GameObject g, bool v) { if (!v) g.SetActive(false); }
 
         // Unity copies serialised fields (public or [SerializeField]); engine stand-ins keep all
         // their state. References into the cloned hierarchy point at the copies.
