@@ -216,7 +216,7 @@ public class Host
                 case "wait": { var sw = System.Diagnostics.Stopwatch.StartNew(); while (sw.Elapsed.TotalSeconds < Num(rest)) Engine.Frame(); break; }
                 case "call": Call(rest); break;
                 case "set": Set(rest); break;
-                case "slider": { var (obj, v) = Split2(rest); var s = Find(obj).GetComponent<SliderManager>()?.mainSlider ?? Find(obj).GetComponent<Slider>(); Engine.Frame(() => s.value = Num(v)); break; }
+                case "slider": { var (obj, v) = Split2(rest); var g = Find(obj); var s = g.GetComponent<SliderManager>()?.mainSlider ?? g.GetComponent<Slider>(); Engine.Frame(() => s.value = Num(v)); break; }
                 case "text": { var (obj, v) = Split2(rest); var f = Find(obj).GetComponent<TMP_InputField>(); Engine.Frame(() => { f.text = v; f.onEndEdit.Invoke(v); }); break; }
                 case "key": { var k = Key(rest); Input.Press(k); Engine.Frame(); Input.Release(k); Engine.Frame(); break; }
                 case "hold": Input.Press(Key(rest)); Engine.Frame(); break;
