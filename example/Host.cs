@@ -114,7 +114,7 @@ public class Host
         var exporter = Ui<FolderExporter>("FolderExporter", canvas);
         exporter.Title = title;
         exporter.saveNotif = Ui<NotificationManager>("SaveNotification", canvas).gameObject;
-        projectName.onEndEdit.AddListener(_ => exporter.RefreshTitle());
+        projectName.onValueChanged.AddListener(_ => exporter.RefreshTitle());
 
         var previewFrame = Make("PreviewFrame", canvas);
         var preview = Ui<RawImage>("Preview", previewFrame.transform);

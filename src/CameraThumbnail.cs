@@ -8,15 +8,14 @@ public class CameraThumbnail : MonoBehaviour, IPointerEnterHandler, IPointerExit
     private int frustrum;
     public void OnPointerEnter(PointerEventData eventData)
     {
-        // Assumes thumbnails are ordered like the objects returned for the "Frust" tag, whose
-        // order Unity does not guarantee; a count mismatch throws.
-        int index = transform.GetSiblingIndex();
-        GameObject.FindGameObjectsWithTag("Frust")[index].GetComponent<CameraFrustumDrawer>().SetHighlight(true);
+        // Le frustum de la même image du même scan ; aucun si l'image n'en a pas.
+        TimelineImage image = GetComponent<TimelineImage>();
+        image.loader.GetFrustum(image.index)?.SetHighlight(true);
     }
 
     public void OnPointerExit(PointerEventData eventData)
     {
-        int index = transform.GetSiblingIndex();
-        GameObject.FindGameObjectsWithTag("Frust")[index].GetComponent<CameraFrustumDrawer>().SetHighlight(false);
+        TimelineImage image = GetComponent<TimelineImage>();
+        image.loader.GetFrustum(image.index)?.SetHighlight(false);
     }
 }

@@ -310,6 +310,15 @@ public class ColmapLoader : MonoBehaviour
         UpdateSelectionVisuals();
     }
 
+    // Frustum de la même image du même scan (null si l'image n'en a pas)
+    public CameraFrustumDrawer GetFrustum(int index)
+    {
+        if (index < 0 || index >= globalTimeline.Count) return null;
+        string name = Path.GetFileNameWithoutExtension(globalTimeline[index].fileName);
+        var cam = globalTimeline[index].parentScan.cameraObjects.FirstOrDefault(c => c != null && Path.GetFileNameWithoutExtension(c.name) == name);
+        return cam != null ? cam.GetComponent<CameraFrustumDrawer>() : null;
+    }
+
     private void DeselectAll()
     {
         foreach (var entry in globalTimeline) entry.isSelected = false;
@@ -749,6 +758,8 @@ public class ColmapLoader : MonoBehaviour
                 globalTimeline.RemoveAt(i);
             }
         }
+        // Ré-indexation des images des autres scans
+        for (int i = 0; i < globalTimeline.Count; i++) globalTimeline[i].scriptRef.index = i;
         
         _lastSelectedIndex = -1;
         StartCoroutine(WaitAndRefresh(scan));

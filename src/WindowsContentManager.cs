@@ -154,6 +154,8 @@ public class WindowsContentManager : MonoBehaviour
         // recorded.
         PlayerPrefs.SetString("InstallLocation", newRootFolder);
         PlayerPrefs.Save();
+        // La liste relit l'emplacement enregistré : on la refait une fois celui-ci à jour.
+        scanlist.ListQuestFolders();
 
 
         //download des modules

@@ -82,14 +82,16 @@ public class SetupTests
             Assert.False(File.Exists(Path.Combine(mods, "escaped.txt")));
             Assert.False(Directory.Exists(Path.Combine(mods, "NEXT")));
 
-            // An unreachable server.
+            // An unreachable server, after a move of the older folder that lists its captures.
             TestHost.Get<WindowsContentManager>("Setup").modules = new List<WindowsContentManager.ModuleData>
                 { new WindowsContentManager.ModuleData { folderName = "DA3", link = $"http://127.0.0.1:{ModuleServer.FreePort()}/DA3.zip" } };
-            host.Run("call Setup.OnClickStart");
+            Directory.CreateDirectory(Path.Combine(mods, "capture/capA"));
+            host.Run($"text InstallLocation {host.Dir("new")}", "call Setup.OnClickStart");
             Assert.True(Engine.RunUntil(() => Status.StartsWith("Error: ") && !Status.Contains("Archive")), Status);
             host.Run("frames 3");
             Assert.StartsWith("Error: ", Status);
             Assert.False(Hidden);
+            Assert.Equal(new[] { "capA" }, Rows("CaptureList"));
         }
         finally { plain.Stop(); }
     }
@@ -137,6 +139,7 @@ public class SetupTests
 
         host.Run($"dialog {imported}", "call FolderExporter.ImportFolder", "wait 1.5");
         Assert.Equal("Imported", TestHost.Get<TMP_InputField>("ProjectName").text);
+        Assert.Equal("Imported", TestHost.Get<TMP_Text>("Title").text);
         Assert.Equal(new[] { "scanA", "scanB" }, Rows("ScanList"));
         Assert.Equal(2, TestHost.Get<ColmapLoader>("Loader").loadedScans.Count);
     }

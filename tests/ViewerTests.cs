@@ -87,6 +87,9 @@ public class ViewerTests
         Assert.Equal(3, Find("Timeline").transform.childCount);
         var thumb = (Texture2D)Thumb("image.tga").GetComponent<RawImage>().texture;
         Assert.Equal(new Color32(10, 20, 30, 255), thumb.GetPixels32()[0]);
+        // No frustum for these frames: none lights, the preview still shows.
+        host.Run("hover frame_00001.png");
+        Assert.True(Engine.RunUntil(() => Get<RawImage>("Preview").texture != null));
     }
 
     [Fact]
@@ -118,6 +121,15 @@ public class ViewerTests
         Assert.Equal(Vector3.zero, Find("PreviewFrame").transform.localScale);
         Assert.Null(preview.texture);
         Assert.All(Frustums(), f => Assert.Equal(0.2f, Alpha(f)));
+
+        // A second scan with the same frame names, then scan A's frame 2 deleted (its frustums
+        // come back last): hovering A's frame 1 lights that frustum alone.
+        host.Run($"call Project.AddScan {MakeScan(host.Dir("src/scanB"), 2)}", "wait 1", "click frame_00002.png", "key Delete", "frames 2", "hover frame_00001.png");
+        var scanA = Get<ColmapLoader>("Loader").loadedScans[0];
+        Assert.Equal(scanA.cameraObjects.Where(c => c.name == "frame_00001.png"), Frustums().Where(f => Alpha(f) == 0.6f));
+        // After scan A's refresh its images come last: a click selects the image clicked, scan B's.
+        host.Run("leave frame_00001.png", $"call Loader.RefreshScan3D {scanA.folderPath}", "wait 0.5", "click frame_00001.png");
+        Assert.Same(Thumb("frame_00001.png"), Find("Timeline").transform.Cast<Transform>().Single(t => t.Find("StrokeFrame").localScale == Vector3.one));
     }
 
     [Fact]
@@ -187,6 +199,10 @@ public class ViewerTests
         Directory.CreateDirectory(Path.Combine(capture, "capA"));
         host.Run("call QuestWatcher.ListQuestFolders", "frames 1");
         Assert.Equal(new[] { "capA", "capB" }, Find("CaptureList").transform.Cast<Transform>().Select(t => t.Find("ScanName").GetComponent<TMP_Text>().text).OrderBy(x => x));
+        // A click on a row adds that capture only, after a re-list too.
+        host.Run("call QuestWatcher.ListQuestFolders", "frames 1", "click ScanRow(Clone)", "wait 0.5");
+        Assert.Single(Directory.GetDirectories(Get<ProjectManager>("Project").currentProjectPath));
+        Assert.False(Logged("Exception"));
     }
 
     [Fact]

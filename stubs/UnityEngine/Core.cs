@@ -499,6 +499,8 @@ namespace UnityEngine
         static object Remap(object v, Dictionary<Object, Object> map)
         {
             if (v is Object o && map != null && map.TryGetValue(o, out var n)) return n;
+            // Each clone has its own events: listeners added at run time are not copied.
+            if (v != null && v.GetType().Namespace == "UnityEngine.Events") return Activator.CreateInstance(v.GetType());
             if (v is Array a && !(v is byte[]))
             {
                 var c = (Array)a.Clone();
