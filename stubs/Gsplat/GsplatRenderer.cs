@@ -9,7 +9,6 @@ namespace Gsplat
     {
         Vector3[] positions = new Vector3[0], scales = new Vector3[0];
         Vector4[] colors = new Vector4[0], rotations = new Vector4[0];
-        public int gpuUploads;
 
         public uint SplatCount { get; private set; }
         public bool Valid => SplatCount > 0;
@@ -18,11 +17,10 @@ namespace Gsplat
         public Vector3[] GetScales() => scales;
         public Vector4[] GetRotations() => rotations;
         public Vector3[] GetSHs() => new Vector3[0];
-        public void UpdateGPUData() => gpuUploads++;
+        public void UpdateGPUData() { }
         public void UpdateRuntimeData(Vector3[] pos, Vector4[] col, Vector3[] scl, Vector4[] rot, uint count)
         {
             positions = pos; colors = col; scales = scl; rotations = rot; SplatCount = count;
-            UpdateGPUData();
         }
     }
 }

@@ -16,7 +16,6 @@ namespace Unity.InferenceEngine
     /// <summary>Where Unity would run a model. Every value runs on ONNX Runtime's CPU here.</summary>
     public enum BackendType
     {
-        GPUPixel = 0,
         GPUCompute = 1,
         CPU = 2,
     }
@@ -24,7 +23,6 @@ namespace Unity.InferenceEngine
     /// <summary>Memory order of an image tensor.</summary>
     public enum TensorLayout
     {
-        NHWC = 0,
         NCHW = 1,
     }
 
@@ -74,8 +72,6 @@ namespace Unity.InferenceEngine
 
         public TensorShape shape => _shape;
 
-        public abstract Type dataType { get; }
-
         public virtual void Dispose() { disposed = true; }
 
         internal bool isDisposed => disposed;
@@ -114,8 +110,6 @@ namespace Unity.InferenceEngine
 
         // Takes ownership of data, without copying it.
         internal Tensor(TensorShape shape, T[] data, bool own) : base(shape) { _data = data; }
-
-        public override Type dataType => typeof(T);
 
         /// <summary>A copy of the elements, in row-major order.</summary>
         public T[] DownloadToArray()
@@ -381,7 +375,7 @@ namespace Unity.InferenceEngine
         /// <summary>
         /// Resizes the texture bilinearly to the transform's size (or the tensor's) and writes its
         /// channels (R, G, B, then A if 4 are asked for) as values 0..1 into the tensor, laid out
-        /// NCHW or NHWC. Tensor row 0 is the TOP of the image, while GetPixels row 0 is its bottom.
+        /// NCHW. Tensor row 0 is the TOP of the image, while GetPixels row 0 is its bottom.
         /// </summary>
         public static void ToTensor(Texture2D texture, Tensor<float> tensor, TextureTransform transform)
         {
@@ -390,8 +384,7 @@ namespace Unity.InferenceEngine
             transform = transform ?? new TextureTransform();
             TensorShape s = tensor.shape;
             if (s.rank != 4) throw new ArgumentException("ToTensor needs a rank 4 tensor, got " + s);
-            bool nchw = transform.tensorLayout == TensorLayout.NCHW;
-            int tc = nchw ? s[1] : s[3], th = nchw ? s[2] : s[1], tw = nchw ? s[3] : s[2];
+            int tc = s[1], th = s[2], tw = s[3];
             int w = transform.width > 0 ? transform.width : tw;
             int h = transform.height > 0 ? transform.height : th;
             int c = transform.channels > 0 ? transform.channels : tc;
@@ -431,11 +424,7 @@ namespace Unity.InferenceEngine
                     v[2] = Bilerp(c00.b, c10.b, c01.b, c11.b, fx, fy);
                     v[3] = Bilerp(c00.a, c10.a, c01.a, c11.a, fx, fy);
                     int i = y * w + x;
-                    for (int ch = 0; ch < c; ch++)
-                    {
-                        if (nchw) dst[ch * plane + i] = v[ch];
-                        else dst[i * c + ch] = v[ch];
-                    }
+                    for (int ch = 0; ch < c; ch++) dst[ch * plane + i] = v[ch];
                 }
             }
         }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's graphics types (UnityEngine): textures (PNG/JPG through StbImageSharp and
 // StbImageWriteSharp), materials, shaders, renderers, cameras, and GPU buffers that keep their
-// data. There is no GPU here: compute shaders record their parameters and draw calls draw nothing.
+// data. There is no GPU here: compute shaders compute nothing and draw calls draw nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,9 +9,9 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum MeshTopology { Points = 5 }
 
     public class Texture : Object
     {
@@ -24,11 +24,10 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color32[] pixels;
-        public TextureFormat format { get; private set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear = false)
         {
-            this.width = width; this.height = height; this.format = format;
+            this.width = width; this.height = height;
             pixels = new Color32[width * height];
         }
 
@@ -95,8 +94,6 @@ namespace UnityEngine
         }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; return true; }
 
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
@@ -122,7 +119,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public bool Create() => true;
         public void Release() { }
     }
@@ -143,26 +139,21 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; color = source.color; name = source.name; values = new Dictionary<string, object>(source.values); }
         public void SetFloat(string n, float v) => values[n] = v;
         public float GetFloat(string n) => values.TryGetValue(n, out var v) ? (float)v : 0f;
-        public void SetInt(string n, int v) => values[n] = v;
-        public void SetVector(string n, Vector4 v) => values[n] = v;
-        public void SetColor(string n, Color c) => values[n] = c;
         public void SetBuffer(string n, ComputeBuffer b) => values[n] = b;
-        public bool HasProperty(string n) => values.ContainsKey(n);
     }
 
     public class MaterialPropertyBlock { }
 
-    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Structured = 16, IndirectArguments = 256 }
+    public enum ComputeBufferType { Default = 0, Append = 2, IndirectArguments = 256 }
 
     public class ComputeBuffer : IDisposable
     {
         byte[] data;
         uint counter;
         public int count { get; }
-        public int stride { get; }
         public ComputeBuffer(int count, int stride, ComputeBufferType type = ComputeBufferType.Default)
         {
-            this.count = count; this.stride = stride; data = new byte[count * stride];
+            this.count = count; data = new byte[count * stride];
         }
         public void SetData(Array source)
         {
@@ -179,22 +170,19 @@ namespace UnityEngine
         }
         public void SetCounterValue(uint value) => counter = value;
         public static void CopyCount(ComputeBuffer src, ComputeBuffer dst, int dstOffsetBytes) => BitConverter.GetBytes(src.counter).CopyTo(dst.data, dstOffsetBytes);
-        public bool IsValid() => data != null;
         public void Release() => data = null;
         public void Dispose() => Release();
     }
 
     public class ComputeShader : Object
     {
-        public readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         public readonly List<string> kernels = new List<string> { "CSMain" };
-        public int dispatchCount;
         public int FindKernel(string n) { int i = kernels.IndexOf(n); if (i < 0) throw new ArgumentException("Kernel not found: " + n); return i; }
-        public void SetBuffer(int kernel, string n, ComputeBuffer b) => parameters[n] = b;
-        public void SetInt(string n, int v) => parameters[n] = v;
-        public void SetFloat(string n, float v) => parameters[n] = v;
-        public void SetVector(string n, Vector4 v) => parameters[n] = v;
-        public void Dispatch(int kernel, int x, int y, int z) => dispatchCount++;
+        public void SetBuffer(int kernel, string n, ComputeBuffer b) { }
+        public void SetInt(string n, int v) { }
+        public void SetFloat(string n, float v) { }
+        public void SetVector(string n, Vector4 v) { }
+        public void Dispatch(int kernel, int x, int y, int z) { }
     }
 
     public static class Graphics
@@ -206,9 +194,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         Material _material;
-        public Material sharedMaterial { get => _material; set => _material = value; }
         public Material material { get => _material; set => _material = value == null ? null : new Material(value); }
     }
     public class MeshRenderer : Renderer { }
@@ -224,15 +210,13 @@ namespace UnityEngine
         public void SetPosition(int i, Vector3 p) => positions[i] = p;
         public Vector3 GetPosition(int i) => positions[i];
         public void SetPositions(Vector3[] p) => Array.Copy(p, positions, Math.Min(p.Length, positions.Length));
-        public int GetPositions(Vector3[] p) { Array.Copy(positions, p, Math.Min(p.Length, positions.Length)); return positions.Length; }
     }
 
-    public class Camera : Behaviour
+    public class Camera : Component
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public float fieldOfView = 60f;
         float? _aspect;
         public float aspect { get => _aspect ?? (float)Screen.width / Screen.height; set => _aspect = value; }
-        public RenderTexture targetTexture;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public static Camera main
@@ -251,7 +235,6 @@ namespace UnityEngine
             var dir = new Vector3((2 * v.x - 1) * TanHalf * aspect, (2 * v.y - 1) * TanHalf, 1f);
             return new Ray(transform.position, transform.rotation * dir);
         }
-        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3(p.x / pixelWidth, p.y / pixelHeight, 0));
 
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
@@ -265,5 +248,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On = 1 }
 }

@@ -17,18 +17,14 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static int frameCount { get; private set; }
-        internal static void Start() { clock.Restart(); time = 0; deltaTime = 0; frameCount = 0; }
+        internal static void Start() { clock.Restart(); time = 0; deltaTime = 0; }
         internal static void Advance()
         {
             float now = realtimeSinceStartup;
             deltaTime = Math.Max(now - time, 1e-4f);
             time = now;
-            frameCount++;
         }
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -51,7 +47,6 @@ namespace UnityEngine
         public static string persistentDataPath => Path.Combine(Engine.Root, "persistent");
         public static bool isPlaying => true;
         public static void OpenURL(string url) => Console.WriteLine("OpenURL: " + url);
-        public static void Quit() => Engine.Quit();
     }
 
     public static class PlayerPrefs
@@ -63,14 +58,8 @@ namespace UnityEngine
         public static void Save() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(prefs, Formatting.Indented));
         static void Set(string k, object v) { prefs[k] = v; Save(); }
         public static bool HasKey(string key) => prefs.ContainsKey(key);
-        public static void DeleteKey(string key) { prefs.Remove(key); Save(); }
-        public static void DeleteAll() { prefs.Clear(); Save(); }
         public static void SetString(string key, string value) => Set(key, value);
-        public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
         public static string GetString(string key, string defaultValue = "") => prefs.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static int GetInt(string key, int defaultValue = 0) => prefs.TryGetValue(key, out var v) && v is long or int ? Convert.ToInt32(v) : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0) => prefs.TryGetValue(key, out var v) && v is double or float ? Convert.ToSingle(v) : defaultValue;
     }
 
     public static class Screen
@@ -106,7 +95,6 @@ namespace UnityEngine
         static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ContractResolver = new FieldsResolver() };
         public static string ToJson(object obj, bool prettyPrint = false) => JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, settings);
-        public static void FromJsonOverwrite(string json, object target) => JsonConvert.PopulateObject(json, target, settings);
     }
 
     public static class GUI
@@ -123,7 +111,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
     [AttributeUsage(AttributeTargets.Method)] public class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
 
-    public enum KeyCode { None, A = 97, I = 105, Delete = 127, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325 }
+    public enum KeyCode { A = 97, I = 105, Delete = 127, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325 }
 
     /// <summary>The legacy input manager; shares its state with the Input System stand-in. The
     /// host sets keys, buttons and the pointer through Press/Release/MoveMouse/Scroll.</summary>
@@ -132,12 +120,10 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         public static Vector3 mousePosition { get; private set; }
         internal static Vector2 mouseDelta, scrollDelta;
-        public static Vector2 mouseScrollDelta => scrollDelta;
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetKeyUp(KeyCode k) => up.Contains(k);
-        public static bool GetMouseButton(int b) => held.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => down.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => up.Contains(KeyCode.Mouse0 + b);
 

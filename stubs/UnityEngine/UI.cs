@@ -12,31 +12,22 @@ namespace UnityEngine.Events
     {
         readonly List<Action> calls = new List<Action>();
         public void AddListener(Action a) => calls.Add(a);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
     }
     public class UnityEvent<T>
     {
         readonly List<Action<T>> calls = new List<Action<T>>();
         public void AddListener(Action<T> a) => calls.Add(a);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T v) { foreach (var c in calls.ToArray()) c(v); }
     }
 }
 
 namespace UnityEngine.UI
 {
-    public class Graphic : Behaviour { public Color color = Color.white; }
+    public class Graphic : Component { public Color color = Color.white; }
     public class RawImage : Graphic { public Texture texture; }
-    public class Image : Graphic { public Sprite sprite; }
-    public class Selectable : Behaviour { public bool interactable = true; }
+    public class Selectable : Component { public bool interactable = true; }
     public class Button : Selectable { public UnityEvent onClick = new UnityEvent(); }
-    public class Toggle : Selectable
-    {
-        bool _isOn;
-        public UnityEvent<bool> onValueChanged = new UnityEvent<bool>();
-        public bool isOn { get => _isOn; set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); } }
-    }
     public class Slider : Selectable
     {
         float _value;
@@ -53,23 +44,20 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.EventSystems
 {
-    public class BaseEventData { }
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public PointerEventData(EventSystem eventSystem) { }
         public Vector2 position;
     }
-    public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
 
-    /// <summary>The host tells whether the pointer is over a UI element.</summary>
+    /// <summary>The pointer is over no UI element: the host reaches UI objects by name (hover, click).</summary>
     public class EventSystem
     {
         public static EventSystem current { get; } = new EventSystem();
-        public bool pointerOverUI;
-        public bool IsPointerOverGameObject() => pointerOverUI;
+        public bool IsPointerOverGameObject() => false;
     }
 }
 
@@ -80,9 +68,8 @@ namespace TMPro
     public class TMP_InputField : UnityEngine.UI.Selectable
     {
         string _text = "";
-        public UnityEvent<string> onValueChanged = new UnityEvent<string>();
         public UnityEvent<string> onEndEdit = new UnityEvent<string>();
-        public string text { get => _text; set { if (_text == value) return; _text = value ?? ""; onValueChanged.Invoke(_text); } }
+        public string text { get => _text; set => _text = value ?? ""; }
     }
 }
 
@@ -102,8 +89,7 @@ namespace Michsky.MUIP
     public class ProgressBar : MonoBehaviour
     {
         public float currentPercent;
-        public float shownPercent;
-        public void UpdateUI() => shownPercent = currentPercent;
+        public void UpdateUI() { }
     }
 }
 
@@ -134,7 +120,6 @@ namespace UnityEngine.InputSystem
         public InputControl<Vector2> scroll { get; } = new InputControl<Vector2>(() => Input.scrollDelta);
         public ButtonControl leftButton { get; } = new ButtonControl(KeyCode.Mouse0);
         public ButtonControl rightButton { get; } = new ButtonControl(KeyCode.Mouse1);
-        public ButtonControl middleButton { get; } = new ButtonControl(KeyCode.Mouse2);
     }
     public class Keyboard
     {
@@ -143,7 +128,6 @@ namespace UnityEngine.InputSystem
         public KeyControl ctrlKey { get; } = new KeyControl(KeyCode.LeftControl, KeyCode.RightControl);
         public KeyControl deleteKey { get; } = new KeyControl(KeyCode.Delete);
         public KeyControl iKey { get; } = new KeyControl(KeyCode.I);
-        public KeyControl aKey { get; } = new KeyControl(KeyCode.A);
     }
 }
 
