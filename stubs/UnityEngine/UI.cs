@@ -68,8 +68,9 @@ namespace TMPro
     public class TMP_InputField : UnityEngine.UI.Selectable
     {
         string _text = "";
+        public UnityEvent<string> onValueChanged = new UnityEvent<string>();
         public UnityEvent<string> onEndEdit = new UnityEvent<string>();
-        public string text { get => _text; set => _text = value ?? ""; }
+        public string text { get => _text; set { if (_text == value) return; _text = value ?? ""; onValueChanged.Invoke(_text); } }
     }
 }
 
