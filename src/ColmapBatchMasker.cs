@@ -252,9 +252,9 @@ public class ColmapBatchMasker : MonoBehaviour
                 string[] header = line.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
                 if (header.Length == 0) continue;
                 
-                // SECURITÉ : On utilise juste le NOM (GetFileName)
-                // Cela permet de comparer "img.png" (Loader) avec ".Logs/.../img.png" (ColmapTxt)
-                string imgNameKey = Path.GetFileName(header[header.Length - 1]);
+                // SECURITÉ : On utilise juste le NOM sans extension (GetFileNameWithoutExtension)
+                // Cela permet de comparer "img.png" (déjà masquée) avec ".Logs/.../img.jpg" (ColmapTxt)
+                string imgNameKey = Path.GetFileNameWithoutExtension(header[header.Length - 1]);
                 
                 if (i + 1 < imgLines.Length)
                 {
@@ -263,9 +263,9 @@ public class ColmapBatchMasker : MonoBehaviour
                     // next pass.
                     string pointsLine = imgLines[++i].Trim();
                     
-                    // Only the first entry for a given file name is kept. Keys are bare file
-                    // names, so two images with the same name in different subfolders share one
-                    // entry.
+                    // Only the first entry for a given base name is kept. Keys are bare file
+                    // names without extension, so two images with the same name in different
+                    // subfolders (or with another extension) share one entry.
                     if (!imagePointsMap.ContainsKey(imgNameKey))
                     {
                         string[] pData = pointsLine.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
@@ -343,9 +343,9 @@ public class ColmapBatchMasker : MonoBehaviour
                 // it has just been written.
                 if (!fullImgPath.Equals(newPath, System.StringComparison.OrdinalIgnoreCase)) File.Delete(fullImgPath);
 
-                if (filterPoints3D && imagePointsMap.ContainsKey(fileName))
+                if (filterPoints3D && imagePointsMap.ContainsKey(Path.GetFileNameWithoutExtension(fileName)))
                 {
-                    foreach (var obs in imagePointsMap[fileName])
+                    foreach (var obs in imagePointsMap[Path.GetFileNameWithoutExtension(fileName)])
                     {
                         int texX = obs.x;
                         // COLMAP pixel coordinates start at the top-left, but Texture2D rows start

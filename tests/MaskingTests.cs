@@ -143,6 +143,9 @@ public class MaskingTests
         Assert.True(File.Exists(Path.Combine(export, "scan.sog")));
         Assert.StartsWith("RAD stand-in from scan.sog", File.ReadAllText(Path.Combine(export, "scan.rad")));
         Assert.False(TestHost.Get<AutomaticPipeline>("TabContent").IsAutomaticProcessing);
+        // A second run (every image selected) masks scanB's image, now a PNG, and still removes point 2.
+        Mask(host, "hold LeftControl", "key A", "release LeftControl");
+        Assert.Equal(new[] { "1 0 0 0" }, Points(b).Select(l => string.Join(" ", l.Split(' ').Take(4))));
     }
 
     [Fact]
