@@ -24,17 +24,18 @@ public class SplatTests
         using (var r = new StreamReader(zip.GetEntry("meta.json").Open())) return JObject.Parse(r.ReadToEnd());
     }
 
-    /// <summary>Positions and colours of a packer chunk folder, decoded as a reader does.</summary>
-    static (Vector3[] pos, Vector4[] col) Chunk(string dir)
+    /// <summary>Positions, colours and log scales of a packer chunk folder, decoded as a reader does.</summary>
+    static (Vector3[] pos, Vector4[] col, Vector3[] scl) Chunk(string dir)
     {
         var meta = JObject.Parse(File.ReadAllText(Path.Combine(dir, "meta.json")));
         Color32[] Img(string f) { var t = new Texture2D(2, 2); t.LoadImage(File.ReadAllBytes(Path.Combine(dir, f))); return t.GetPixels32(); }
-        Color32[] l = Img("means_l.webp"), u = Img("means_u.webp"), sh = Img("sh0.webp");
-        float[] mn = meta["means"]["mins"].ToObject<float[]>(), mx = meta["means"]["maxs"].ToObject<float[]>(), cb = meta["sh0"]["codebook"].ToObject<float[]>();
+        Color32[] l = Img("means_l.webp"), u = Img("means_u.webp"), sh = Img("sh0.webp"), sc = Img("scales.webp");
+        float[] mn = meta["means"]["mins"].ToObject<float[]>(), mx = meta["means"]["maxs"].ToObject<float[]>(), cb = meta["sh0"]["codebook"].ToObject<float[]>(), sb = meta["scales"]["codebook"].ToObject<float[]>();
         float P(int k, byte hi, byte lo) { float d = Mathf.Lerp(mn[k], mx[k], (hi << 8 | lo) / 65535f); return Mathf.Sign(d) * (Mathf.Exp(Mathf.Abs(d)) - 1); }
         int n = (int)meta["count"];
         return (Enumerable.Range(0, n).Select(i => new Vector3(P(0, u[i].r, l[i].r), P(1, u[i].g, l[i].g), P(2, u[i].b, l[i].b))).ToArray(),
-                Enumerable.Range(0, n).Select(i => new Vector4(cb[sh[i].r], cb[sh[i].g], cb[sh[i].b], sh[i].a / 255f)).ToArray());
+                Enumerable.Range(0, n).Select(i => new Vector4(cb[sh[i].r], cb[sh[i].g], cb[sh[i].b], sh[i].a / 255f)).ToArray(),
+                Enumerable.Range(0, n).Select(i => new Vector3(sb[sc[i].r], sb[sc[i].g], sb[sc[i].b])).ToArray());
     }
 
     [Fact]
@@ -120,10 +121,11 @@ public class SplatTests
     }
 
     [Fact]
-    public void SogRoundTripsPositionsAndColoursThroughThePacker()
+    public void SogRoundTripsPositionsColoursAndScalesThroughThePacker()
     {
         var host = new TestHost();
-        host.Run("splats 300", "call Splat.ExportLodsRuntime");
+        // 128 splats: the 256 start centroids, picked with replacement, hold equal neighbours.
+        host.Run("splats 128", "call Splat.ExportLodsRuntime");
         // Codebooks are ascending: the nearest-entry search stops at the first rise.
         foreach (var book in new[] { "scales", "sh0" })
         {
@@ -133,15 +135,16 @@ public class SplatTests
 
         string outDir = host.Dir("pack");
         host.Run($"dialog {SogPath}", "call LODList.AddLodExplorer", $"dialog {outDir}/lod-meta.json", "call Packer.PackStreamingSceneRuntime");
-        var (pos, col) = Chunk(Path.Combine(outDir, "0_0"));
-        Assert.Equal(300, pos.Length);
-        var srcPos = Splats.GetPositions(); var srcCol = Splats.GetColors();
+        var (pos, col, scl) = Chunk(Path.Combine(outDir, "0_0"));
+        Assert.Equal(128, pos.Length);
+        var srcPos = Splats.GetPositions(); var srcCol = Splats.GetColors(); var srcScl = Splats.GetScales();
         for (int i = 0; i < pos.Length; i++)
         {
-            int j = Enumerable.Range(0, 300).OrderBy(k => (srcPos[k] - pos[i]).sqrMagnitude).First();
+            int j = Enumerable.Range(0, 128).OrderBy(k => (srcPos[k] - pos[i]).sqrMagnitude).First();
             Assert.True((srcPos[j] - pos[i]).magnitude < 1e-3f, "position " + i);
             Vector4 want = srcCol[j] * 0.28209479f + new Vector4(0.5f, 0.5f, 0.5f, 0); want.w = srcCol[j].w;
             for (int k = 0; k < 4; k++) Assert.True(Mathf.Abs(want[k] - col[i][k]) < 0.02f, "colour " + i);
+            for (int k = 0; k < 3; k++) Assert.True(Mathf.Abs(Mathf.Log(srcScl[j][k]) - scl[i][k]) < 0.1f, "scale " + i);
         }
     }
 

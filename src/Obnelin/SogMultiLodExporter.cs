@@ -211,7 +211,7 @@ namespace Obnelin
                         for(int j=0; j<k; j++) {
                             float dist = Math.Abs(v - cent[j]);
                             if(dist < minD) { minD = dist; best = j; }
-                            else if (iter > 0) break;
+                            else if (iter > 0 && dist > minD) break;
                         }
                         lSum[best] += v;
                         lCount[best]++;
@@ -247,7 +247,7 @@ namespace Obnelin
                 // This stops at the first rise in distance, so it is only correct for an ascending
                 // codebook such as the one RunKMeans returns. With 256 entries the index fits in a
                 // byte.
-                if (e < d) { d = e; i = k; } else break;
+                if (e < d) { d = e; i = k; } else if (e > d) break;
             }
             return (byte)i;
         }
