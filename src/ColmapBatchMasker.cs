@@ -343,9 +343,9 @@ public class ColmapBatchMasker : MonoBehaviour
                 // it has just been written.
                 if (!fullImgPath.Equals(newPath, System.StringComparison.OrdinalIgnoreCase)) File.Delete(fullImgPath);
 
-                if (filterPoints3D && imagePointsMap.ContainsKey(Path.GetFileNameWithoutExtension(fileName)))
+                if (filterPoints3D && imagePointsMap.TryGetValue(Path.GetFileNameWithoutExtension(fileName), out var observations))
                 {
-                    foreach (var obs in imagePointsMap[Path.GetFileNameWithoutExtension(fileName)])
+                    foreach (var obs in observations)
                     {
                         int texX = obs.x;
                         // COLMAP pixel coordinates start at the top-left, but Texture2D rows start

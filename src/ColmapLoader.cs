@@ -744,22 +744,8 @@ public class ColmapLoader : MonoBehaviour
         foreach (var cam in scan.cameraObjects) Destroy(cam);
         scan.cameraObjects.Clear();
         
-        // Nettoyage de la TIMELINE pour ce scan (avant de tout recharger)
-        for (int i = globalTimeline.Count - 1; i >= 0; i--)
-        {
-            if (globalTimeline[i].parentScan == scan)
-            {
-                // Détruction de l'UI
-                if (globalTimeline[i].uiElement != null) 
-                {
-                    if (globalTimeline[i].uiElement.texture != null) Destroy(globalTimeline[i].uiElement.texture);
-                    Destroy(globalTimeline[i].uiElement.gameObject);
-                }
-                globalTimeline.RemoveAt(i);
-            }
-        }
-        // Ré-indexation des images des autres scans
-        for (int i = 0; i < globalTimeline.Count; i++) globalTimeline[i].scriptRef.index = i;
+        // Nettoyage de la TIMELINE pour ce scan (avant de tout recharger), qui ré-indexe les autres
+        RemoveImagesFromUI(globalTimeline.Where(e => e.parentScan == scan).ToList());
         
         _lastSelectedIndex = -1;
         StartCoroutine(WaitAndRefresh(scan));
