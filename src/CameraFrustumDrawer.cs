@@ -165,4 +165,9 @@ public class CameraFrustumDrawer : MonoBehaviour
         lineRenderer.SetPositions(lines);
     }
 
+    // Le matériau créé dans Start appartient à ce drawer : il part avec lui.
+    void OnDestroy()
+    {
+        if (lineRenderer != null) Destroy(lineRenderer.material);
+    }
 }

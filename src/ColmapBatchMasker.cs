@@ -404,8 +404,9 @@ public class ColmapBatchMasker : MonoBehaviour
                 if(header.Length > 0) {
                     string originalName = header[header.Length-1];
                     // This keeps images.txt consistent with the .png files written above. Only the
-                    // extension of the name is changed.
-                    if(processImages) header[header.Length-1] = Path.ChangeExtension(originalName, ".png");
+                    // extension of the name is changed, and only for images whose original file is
+                    // gone (converted): an unselected .jpg/.tga keeps its name.
+                    if(processImages && !File.Exists(Path.Combine(currentPath, Path.GetFileName(originalName)))) header[header.Length-1] = Path.ChangeExtension(originalName, ".png");
                     finalLines.Add(string.Join(" ", header));
                 } else finalLines.Add(line);
 

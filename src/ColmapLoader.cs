@@ -168,11 +168,11 @@ public class ColmapLoader : MonoBehaviour
         // (On s'assure qu'il n'y a pas de slash à la fin et qu'ils sont au bon format OS)
         string targetFolder = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);
 
-        // On doit parcourir TOUTE la timeline
-        foreach (var entry in globalTimeline)
+        // On doit parcourir TOUTE la timeline (une copie : elle peut changer pendant les pauses)
+        foreach (var entry in globalTimeline.ToList())
         {
-            // 1. On vérifie que l'image a un scan parent
-            if (entry.parentScan != null)
+            // 1. On vérifie que l'image a un scan parent, et qu'elle n'a pas été retirée entre-temps
+            if (entry.parentScan != null && globalTimeline.Contains(entry))
             {
                 // 2. On normalise le chemin du parent pour la comparaison
                 string entryParentPath = Path.GetFullPath(entry.parentScan.folderPath).TrimEnd(Path.DirectorySeparatorChar);
@@ -362,9 +362,10 @@ public class ColmapLoader : MonoBehaviour
             {
                 try {
                     if (File.Exists(entry.fullPath)) File.Delete(entry.fullPath);
-                    // Suppression de la version alternative (si existe .png et .tga)
+                    // Suppression de la version alternative (si existe .png et .tga), sauf si la
+                    // timeline la liste comme une image à part entière
                     string altPath = Path.ChangeExtension(entry.fullPath, ".png");
-                    if (File.Exists(altPath)) File.Delete(altPath);
+                    if (File.Exists(altPath) && !globalTimeline.Any(x => x.fullPath == altPath)) File.Delete(altPath);
                 } catch (System.Exception e) { Debug.LogError($"Erreur suppression fichier {entry.fileName}: {e.Message}"); }
             }
 
@@ -418,7 +419,7 @@ public class ColmapLoader : MonoBehaviour
         if (!File.Exists(imagesPath) || !File.Exists(pointsPath)) return;
 
         // --- ÉTAPE 1 : SAUVEGARDE AUTOMATIQUE (Obligatoire pour l'Undo) ---
-        string backupDir = Path.Combine(folderPath, "_refine_backups", System.DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+        string backupDir = Path.Combine(folderPath, "_refine_backups", System.DateTime.Now.ToString("yyyyMMdd_HHmmss_fff"));
         Directory.CreateDirectory(backupDir);
         File.Copy(imagesPath, Path.Combine(backupDir, "images.txt"));
         File.Copy(pointsPath, Path.Combine(backupDir, "points3D.txt"));
@@ -1302,8 +1303,8 @@ public class ColmapLoader : MonoBehaviour
                 ushort h = r.ReadUInt16();
                 byte bpp = r.ReadByte(); // Bits Per Pixel (24 ou 32)
 
-                // On passe à la suite
-                r.BaseStream.Seek(18, SeekOrigin.Begin);
+                // On passe à la suite (après le champ d'identification, de longueur bytes[0])
+                r.BaseStream.Seek(18 + bytes[0], SeekOrigin.Begin);
 
                 // 2. Préparer le tableau de couleurs
                 Color32[] pixels = new Color32[w * h];

@@ -45,12 +45,16 @@ public class FolderExporter : MonoBehaviour
         };
 
         IntPtr pidl = SHBrowseForFolder(ref bi);
+        string path = null;
         if (pidl != IntPtr.Zero && SHGetPathFromIDList(pidl, pathPtr))
         {
-            return Marshal.PtrToStringAuto(pathPtr);
+            path = Marshal.PtrToStringAuto(pathPtr);
         }
 
-        return null;
+        // Le tampon et la liste renvoyée par le dialogue sont libérés à chaque appel.
+        if (pidl != IntPtr.Zero) Marshal.FreeCoTaskMem(pidl);
+        Marshal.FreeHGlobal(pathPtr);
+        return path;
     }
     #endregion
 
@@ -124,9 +128,12 @@ public class FolderExporter : MonoBehaviour
         Title.text = GameObject.Find("ProjectName").GetComponent<TMP_InputField>().text;
     }
 
-    private static void CopyDirectory(string sourceDir, string destDir)
+    private static void CopyDirectory(string sourceDir, string destDir, string skipDir = null)
     {
         DirectoryInfo dir = new DirectoryInfo(sourceDir);
+        // The destination may lie inside the source (an export into the project): it is never
+        // copied into itself.
+        skipDir = skipDir ?? Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
         if (!Directory.Exists(destDir))
         {
@@ -145,8 +152,9 @@ public class FolderExporter : MonoBehaviour
         // Copy subdirectories recursively
         foreach (DirectoryInfo subDir in dir.GetDirectories())
         {
+            if (subDir.FullName == skipDir) continue;
             string newDestinationDir = Path.Combine(destDir, subDir.Name);
-            CopyDirectory(subDir.FullName, newDestinationDir);
+            CopyDirectory(subDir.FullName, newDestinationDir, skipDir);
         }
     }
 

@@ -125,8 +125,8 @@ public class GPUPicker : MonoBehaviour
     // --- MÉTHODE MAINTENANT PUBLIQUE POUR LE SECOND BOUTON ---
     public void ClearMeasurement()
     {
-        if (startMarker) Destroy(startMarker);
-        if (endMarker) Destroy(endMarker);
+        if (startMarker) { Destroy(startMarker.GetComponent<Renderer>().material); Destroy(startMarker); }
+        if (endMarker) { Destroy(endMarker.GetComponent<Renderer>().material); Destroy(endMarker); }
         if (lineRenderer != null) lineRenderer.positionCount = 0;
         if (resultText) resultText.text = "";
         // Resetting this makes the next hit start a new measurement instead of completing an old
@@ -272,8 +272,9 @@ public class GPUPicker : MonoBehaviour
         // placed.
         if (!waitingForSecondPoint)
         {
-            if (startMarker) Destroy(startMarker);
-            if (endMarker) Destroy(endMarker);
+            // Each marker owns its material copy (see CreateMarker), destroyed with it.
+            if (startMarker) { Destroy(startMarker.GetComponent<Renderer>().material); Destroy(startMarker); }
+            if (endMarker) { Destroy(endMarker.GetComponent<Renderer>().material); Destroy(endMarker); }
             
             // --- INITIALISATION DU TEXTE À ZÉRO AU PREMIER CLIC ---
             if (resultText) resultText.text = "0.000 m";

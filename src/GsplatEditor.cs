@@ -173,6 +173,20 @@ public class GsplatEditor : MonoBehaviour
         originalColors = (Vector4[])newColors.Clone();
     }
 
+    /// <summary>
+    /// Les couleurs de r pour un export : les splats sélectionnés reprennent leur couleur
+    /// d'origine au lieu de la teinte de sélection.
+    /// </summary>
+    public static Vector4[] UntintedColors(GsplatRenderer r)
+    {
+        Vector4[] colors = r.GetColors();
+        GsplatEditor editor = FindObjectOfType<GsplatEditor>();
+        if (editor == null || editor.renderer != r || editor.selectionMask == null || editor.selectionMask.Length != colors.Length) return colors;
+        colors = (Vector4[])colors.Clone();
+        for (int i = 0; i < colors.Length; i++) if (editor.selectionMask[i]) colors[i] = editor.originalColors[i];
+        return colors;
+    }
+
     void OnGUI()
     {
         if (isSelecting)

@@ -34,7 +34,7 @@ public class GsplatExporter : MonoBehaviour
         uint exactCount = renderer.SplatCount;
 
         Vector3[] positions = renderer.GetPositions();
-        Vector4[] colors = renderer.GetColors();
+        Vector4[] colors = GsplatEditor.UntintedColors(renderer);
         Vector3[] scales = renderer.GetScales();
         Vector4[] rotations = renderer.GetRotations();
         renderer.GetSHs();

@@ -57,12 +57,13 @@ public class LocalGaussianServer : MonoBehaviour
     {
         while (listener.IsListening)
         {
+            HttpListenerResponse response = null;
             try
             {
                 // Blocks until a request arrives. Stop() in OnApplicationQuit makes it throw,
                 // which ends the loop.
                 HttpListenerContext context = listener.GetContext();
-                HttpListenerResponse response = context.Response;
+                response = context.Response;
 
                 // CORS Headers pour satisfaire le viewer web
                 response.AppendHeader("Access-Control-Allow-Origin", "*");
@@ -97,6 +98,8 @@ public class LocalGaussianServer : MonoBehaviour
             catch (Exception e)
             {
                 Debug.LogWarning("Serveur local interrompu : " + e.Message);
+                // Une réponse interrompue (lecture ou envoi) libère quand même sa connexion.
+                response?.Abort();
             }
         }
     }

@@ -53,8 +53,8 @@ public class PointCloudOrbit : MonoBehaviour
         Vector3 angles = transform.eulerAngles;
         yaw = Mathf.Repeat(angles.y, 360f);
         // Pitch stays within ±80 degrees, here and while dragging, so the camera never reaches
-        // straight up or down.
-        pitch = Mathf.Clamp(angles.x, -80f, 80f);
+        // straight up or down. eulerAngles.x reads 0..360: an upward tilt (e.g. 350) is -10.
+        pitch = Mathf.Clamp(Mathf.DeltaAngle(0f, angles.x), -80f, 80f);
         
         initYaw = yaw;
         initPitch = pitch;

@@ -119,7 +119,7 @@ public class SemanticMasker : MonoBehaviour
             _isInitialized = true;
             Debug.Log("[SAM] Moteur IA initialisé avec succès depuis le stockage local.");
         }
-        catch (Exception e) { Debug.LogError("[SAM Init Error] " + e.Message); _isInitialized = false; }
+        catch (Exception e) { Debug.LogError("[SAM Init Error] " + e.Message); ReleaseMemory(); }
     }
 
     public Texture2D ApplyMasking(Texture2D originalTexture)
@@ -191,8 +191,9 @@ public class SemanticMasker : MonoBehaviour
 					_decoderWorker.SetInput("prompt_mask", textMask);
                     _decoderWorker.Schedule();
 
-					using (var pMasks = _decoderWorker.PeekOutput("pred_masks") as Tensor<float>)
-                    using (var pLogits = _decoderWorker.PeekOutput("pred_logits") as Tensor<float>)
+					// Les sorties lues par PeekOutput appartiennent au worker : on ne les libère pas.
+					var pMasks = _decoderWorker.PeekOutput("pred_masks") as Tensor<float>;
+                    var pLogits = _decoderWorker.PeekOutput("pred_logits") as Tensor<float>;
                     {
                         float[] logits = pLogits.DownloadToArray();
                         float[] masksData = pMasks.DownloadToArray();

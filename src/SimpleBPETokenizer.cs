@@ -60,24 +60,22 @@ public class SimpleBPETokenizer
 
         foreach (var token in bpeTokens)
         {
-            // Le tokenizer CLIP utilise le suffixe </w> pour marquer la fin d'un mot
-            string vocabKey = token + "</w>";
-            // Tokens missing from the vocabulary, with or without the end-of-word suffix, are
-            // silently dropped.
-            if (encoder.ContainsKey(vocabKey)) ids.Add(encoder[vocabKey]);
-            else if (encoder.ContainsKey(token)) ids.Add(encoder[token]);
+            // Le tokenizer CLIP utilise le suffixe </w> pour marquer la fin d'un mot : Bpe le
+            // porte déjà sur le dernier sous-token de chaque mot.
+            // Tokens missing from the vocabulary are silently dropped.
+            if (encoder.ContainsKey(token)) ids.Add(encoder[token]);
         }
 
         ids.Add(EndToken);
 
     int[] result = new int[maxSequenceLength];
-        // Longer input is truncated, so EndToken can be lost when there are more than
-        // maxSequenceLength - 2 tokens.
+        // Longer input is truncated, keeping EndToken in the last slot.
         for (int i = 0; i < maxSequenceLength; i++)
         {
             if (i < ids.Count) result[i] = ids[i];
             else result[i] = 0; // Padding
         }
+        if (ids.Count > maxSequenceLength) result[maxSequenceLength - 1] = EndToken;
 
         return result;
     }
@@ -97,6 +95,8 @@ public class SimpleBPETokenizer
         {
             word.Add(c.ToString());
         }
+        // Comme CLIP : la fin de mot </w> est collée au dernier caractère, avant les fusions.
+        word[word.Count - 1] += "</w>";
         
         HashSet<string> pairs = GetPairs(word);
         

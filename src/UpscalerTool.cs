@@ -68,10 +68,12 @@ public class UpscalerTool : MonoBehaviour
         };
 
         // Returns without waiting; the output lines arrive on worker threads through the handlers
-        // above.
+        // above. Once it has exited and its output is read, the process releases its handles.
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+        process.Exited += (sender, args) => { process.WaitForExit(); process.Dispose(); };
+        process.EnableRaisingEvents = true;
 
         UnityEngine.Debug.Log("Processus lancé en arrière-plan ! Surveillez la console.");
     }

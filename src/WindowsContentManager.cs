@@ -141,7 +141,9 @@ public class WindowsContentManager : MonoBehaviour
         // Empty means nothing to move, so a first run skips the transfer.
         string oldRootFolder = PlayerPrefs.HasKey("InstallLocation") ? PlayerPrefs.GetString("InstallLocation") : "";
 
-        if (!string.IsNullOrEmpty(oldRootFolder) && oldRootFolder != newRootFolder)
+        // The same folder typed with another case or a trailing separator is not a move: its
+        // files would be deleted before being moved onto themselves.
+        if (!string.IsNullOrEmpty(oldRootFolder) && !string.Equals(oldRootFolder.TrimEnd('\\', '/'), newRootFolder.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
         {
 
             string oldCaptureDir = Path.Combine(oldRootFolder, "SplataraScanModules");

@@ -55,6 +55,16 @@ public class MaskingTests
         return t.GetPixel(x, y);
     }
 
+    /// <summary>Turns a scan's PNG image into a JPG, in images.txt too.</summary>
+    static string ToJpg(string png)
+    {
+        string jpg = Path.ChangeExtension(png, ".jpg"), images = Path.Combine(Path.GetDirectoryName(png), "images.txt");
+        var tex = new Texture2D(2, 2); tex.LoadImage(File.ReadAllBytes(png));
+        File.WriteAllBytes(jpg, tex.EncodeToJPG()); File.Delete(png);
+        File.WriteAllText(images, File.ReadAllText(images).Replace(Path.GetFileName(png), Path.GetFileName(jpg)));
+        return jpg;
+    }
+
     static string[] Points(string scan) => File.ReadAllLines(Path.Combine(scan, "points3D.txt")).Where(l => !l.StartsWith("#")).ToArray();
 
     static void Mask(TestHost host, params string[] lines)
@@ -69,14 +79,17 @@ public class MaskingTests
         var host = new TestHost();
         Install(true, false);
         string scan = AddScan(host, "scanA", 2), img1 = Path.Combine(scan, "frame_00001.png");
+        // Image 2, a JPG, stays out of the selection.
+        string jpg2 = ToJpg(Path.Combine(scan, "frame_00002.png"));
         string original = File.ReadAllText(Path.Combine(scan, "images.txt"));
-        byte[] img2 = File.ReadAllBytes(Path.Combine(scan, "frame_00002.png"));
+        byte[] img2 = File.ReadAllBytes(jpg2);
         Color pixel = Px(img1, 40, 7);
 
         Mask(host, "set Masker.processOnlySelected true", "click frame_00001.png", "text MaskPrompt red");
         Assert.Equal(new Color(1, 0, 0, 1), Px(img1, 5, 42));
         Assert.Equal(0f, Px(img1, 40, 7).a);
-        Assert.Equal(img2, File.ReadAllBytes(Path.Combine(scan, "frame_00002.png")));
+        Assert.Equal(img2, File.ReadAllBytes(jpg2));
+        Assert.Contains("frame_00002.jpg", File.ReadAllText(Path.Combine(scan, "images.txt")));
         // Point 2 was seen by image 1 at (40, 40) only, outside the mask.
         Assert.Single(Points(scan), l => l.StartsWith("1 "));
         Assert.Equal("5 5 1 40 40 -1", File.ReadAllLines(Path.Combine(scan, "images.txt"))[2]);
@@ -116,10 +129,7 @@ public class MaskingTests
         Install(true, true);
         string a = AddScan(host, "scanA", 1);
         // scanB's image is a JPG, with a stale binary model beside it.
-        string b = AddScan(host, "scanB", 1), png = Path.Combine(b, "frame_00001.png"), jpg = Path.ChangeExtension(png, ".jpg");
-        var tex = new Texture2D(2, 2); tex.LoadImage(File.ReadAllBytes(png));
-        File.WriteAllBytes(jpg, tex.EncodeToJPG()); File.Delete(png);
-        File.WriteAllText(Path.Combine(b, "images.txt"), File.ReadAllText(Path.Combine(b, "images.txt")).Replace(".png", ".jpg"));
+        string b = AddScan(host, "scanB", 1), png = Path.Combine(b, "frame_00001.png"), jpg = ToJpg(png);
         File.WriteAllText(Path.Combine(b, "points3D.bin"), "");
 
         // Select-all with a threshold of -2.4 keeps instance 1 (green, logit -1) as well.
@@ -174,5 +184,7 @@ public class MaskingTests
         // "red</w>" is 517, "green</w>" 523, "car</w>" 545; digits and "," are not in the vocabulary.
         int[] ids = tokenizer.Encode("Red, 42 GREEN car", 32);
         Assert.Equal(new[] { 49406, 517, 523, 545, 49407 }.Concat(new int[27]), ids);
+        // "</w>" ends a word's last piece only: "reds" is "re" 514, "d" 67, "s</w>" 338.
+        Assert.Equal(new[] { 49406, 514, 67, 338, 49407 }, tokenizer.Encode("reds", 32).Take(5));
     }
 }

@@ -56,6 +56,13 @@ public class SetupTests
             Assert.True(File.Exists(Path.Combine(mods, "capture/capA/a.txt")) && File.Exists(Path.Combine(mods, "capture/capB/b.txt")));
             Assert.False(Directory.Exists(Path.Combine(persistent, "SplataraScanModules")) || Directory.Exists(Path.Combine(persistent, "capture")));
             Assert.Equal(new[] { "capA", "capB" }, Rows("CaptureList"));
+
+            // The same folder with a trailing separator: nothing is moved onto itself and lost.
+            File.WriteAllText(Path.Combine(mods, "keep.txt"), "k");
+            TestHost.Get<TMP_Text>("SetupStatus").text = "";
+            host.Run($"text InstallLocation {install}/", "call Setup.OnClickStart");
+            Assert.True(Engine.RunUntil(() => Status == "Process Finished !" || Status.StartsWith("Error")), Status);
+            Assert.True(File.Exists(Path.Combine(mods, "keep.txt")));
         }
         finally { server.Stop(); }
     }
@@ -142,5 +149,11 @@ public class SetupTests
         Assert.Equal("Imported", TestHost.Get<TMP_Text>("Title").text);
         Assert.Equal(new[] { "scanA", "scanB" }, Rows("ScanList"));
         Assert.Equal(2, TestHost.Get<ColmapLoader>("Loader").loadedScans.Count);
+
+        // An export into the working project itself does not copy itself over and over.
+        string project = TestHost.Get<ProjectManager>("Project").currentProjectPath;
+        host.Run($"dialog {project}", "call FolderExporter.ExportProject");
+        Assert.True(File.Exists(Path.Combine(project, "Imported/currentProject/scanB/images.txt")));
+        Assert.False(Directory.Exists(Path.Combine(project, "Imported/currentProject/Imported/currentProject")));
     }
 }

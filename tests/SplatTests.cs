@@ -71,6 +71,9 @@ public class SplatTests
         var host = new TestHost();
         host.Run("splats 3");
         Splats.GetRotations()[1] = Vector4.zero;
+        // Every splat selected (tinted): the export keeps the colours of the splats.
+        var orig = (Vector4[])Splats.GetColors().Clone();
+        host.Run("key I");
         string ply = Path.Combine(host.Dir("out"), "s.ply");
         host.Run("dialog cancel", "call Splat.OnClickExport");
         Assert.False(File.Exists(ply));
@@ -92,7 +95,7 @@ public class SplatTests
         {
             float V(string p) => BitConverter.ToSingle(bytes, start + (i * 62 + props.IndexOf(p)) * 4);
             Vector3 p3 = Splats.GetPositions()[i], s = Splats.GetScales()[i];
-            Vector4 c = Splats.GetColors()[i], q = i == 1 ? new Vector4(0, 0, 0, 1) : Splats.GetRotations()[i].normalized;
+            Vector4 c = orig[i], q = i == 1 ? new Vector4(0, 0, 0, 1) : Splats.GetRotations()[i].normalized;
             Assert.Equal(new[] { p3.x, p3.y, p3.z, c.x, c.y, c.z }, new[] { V("x"), V("y"), V("z"), V("f_dc_0"), V("f_dc_1"), V("f_dc_2") });
             Assert.Equal(Mathf.Log(c.w / (1 - c.w)), V("opacity"), 4);
             Assert.Equal(Mathf.Log(s.y), V("scale_1"), 4);
@@ -118,6 +121,10 @@ public class SplatTests
         meta = SogMeta(SogPath);
         Assert.Equal(39, (int)meta["count"]);
         Assert.True(meta["sh0"]["codebook"].Values<float>().Min() < -1);
+
+        // A file that cannot be written is not handed on to the RAD conversion.
+        host.Run($"set Splat.path {host.Root}/missing/scan.sog", "set TabContent.IsAutomaticProcessing true", "call TabContent.LaunchEndStep");
+        Assert.False(File.Exists(SogPath) || TestHost.Logged("[RAD]"));
     }
 
     [Fact]
@@ -125,7 +132,10 @@ public class SplatTests
     {
         var host = new TestHost();
         // 128 splats: the 256 start centroids, picked with replacement, hold equal neighbours.
-        host.Run("splats 128", "call Splat.ExportLodsRuntime");
+        // Every splat selected (tinted) first: the export keeps their colours.
+        host.Run("splats 128");
+        var srcCol = (Vector4[])Splats.GetColors().Clone();
+        host.Run("key I", "call Splat.ExportLodsRuntime");
         // Codebooks are ascending: the nearest-entry search stops at the first rise.
         foreach (var book in new[] { "scales", "sh0" })
         {
@@ -137,7 +147,7 @@ public class SplatTests
         host.Run($"dialog {SogPath}", "call LODList.AddLodExplorer", $"dialog {outDir}/lod-meta.json", "call Packer.PackStreamingSceneRuntime");
         var (pos, col, scl) = Chunk(Path.Combine(outDir, "0_0"));
         Assert.Equal(128, pos.Length);
-        var srcPos = Splats.GetPositions(); var srcCol = Splats.GetColors(); var srcScl = Splats.GetScales();
+        var srcPos = Splats.GetPositions(); var srcScl = Splats.GetScales();
         for (int i = 0; i < pos.Length; i++)
         {
             int j = Enumerable.Range(0, 128).OrderBy(k => (srcPos[k] - pos[i]).sqrMagnitude).First();

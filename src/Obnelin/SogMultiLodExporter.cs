@@ -33,7 +33,7 @@ namespace Obnelin
             Debug.Log("[SOG] Lecture GPU...");
             int count = (int)sourceRenderer.SplatCount;
             Vector3[] rawPos = sourceRenderer.GetPositions();
-            Vector4[] rawCol = sourceRenderer.GetColors(); 
+            Vector4[] rawCol = GsplatEditor.UntintedColors(sourceRenderer); 
             Vector3[] rawScl = sourceRenderer.GetScales();
             Vector4[] rawRot = sourceRenderer.GetRotations();
 
@@ -94,7 +94,7 @@ namespace Obnelin
             Debug.Log($"[SOG] Export de {splats.Length} splats (Total bruts: {count})");
             if (splats.Length == 0) { Debug.LogError("Tous les points ont été filtrés ! Vérifie les Bounds."); return; }
 
-            ExportSogFile(path, splats);
+            if (!ExportSogFile(path, splats)) return;
             Debug.Log("[SOG] Fichier écrit !");
 
             // This assumes an object named "TabContent" with a WindowsFolderPicker exists; if it
@@ -105,7 +105,7 @@ namespace Obnelin
             }
         }
 
-        private void ExportSogFile(string path, Splat[] splats)
+        private bool ExportSogFile(string path, Splat[] splats)
         {
             int count = splats.Length;
             
@@ -169,7 +169,8 @@ namespace Obnelin
                         WriteEntry(zip, "meta.json", Encoding.UTF8.GetBytes(JsonUtility.ToJson(meta, true)));
                     }
                 }
-            } catch (Exception e) { Debug.LogError(e.Message); }
+                return true;
+            } catch (Exception e) { Debug.LogError(e.Message); return false; }
         }
 
         // --- K-MEANS ACCÉLÉRÉ AVEC PARTITIONNEUR ---

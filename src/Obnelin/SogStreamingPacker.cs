@@ -180,8 +180,8 @@ namespace Obnelin
                               tSH = LoadTex(ReadZipBytes(zip, "sh0.webp"));
                               
                     // If any texture is missing, the whole file contributes no points. Textures
-                    // already loaded are not destroyed on this path.
-                    if (tU == null || tL == null || tQ == null || tS == null || tSH == null) return list;
+                    // already loaded are destroyed on this path too.
+                    if (tU == null || tL == null || tQ == null || tS == null || tSH == null) { foreach (var t in new[] { tL, tU, tQ, tS, tSH }) if (t != null) DestroyImmediate(t); return list; }
                     
                     Color32[] pL = tL.GetPixels32(), pU = tU.GetPixels32(), pQ = tQ.GetPixels32(), pS = tS.GetPixels32(), pSH = tSH.GetPixels32();
                     

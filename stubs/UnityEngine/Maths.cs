@@ -457,6 +457,8 @@ namespace UnityEngine
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
+        /// <summary>The shortest signed difference from current to target, in -180..180 degrees.</summary>
+        public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
         public static float Sqrt(float f) => (float)Math.Sqrt(f);

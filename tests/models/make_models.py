@@ -39,11 +39,12 @@ SEQ, DIM = 32, 4
 INSTANCES, MASK_RES, FEAT_RES = 200, 288, 144
 
 # Merges in rank order (lower first); "g r" comes before "r e" so that "green" merges fully.
+# As in CLIP, a word's last character carries "</w>", so merges that end a word carry it too.
 MERGES = [
-    "g r", "r e", "re d", "e e", "gr ee", "gree n",
-    "p e", "o p", "l e", "pe op", "peop le",
-    "o n", "pe r", "s on", "per son",
-    "c a", "ca r",
+    "g r", "r e", "re d</w>", "e e", "gr ee", "gree n</w>",
+    "p e", "o p", "l e</w>", "pe op", "peop le</w>",
+    "o n</w>", "pe r", "s on</w>", "per son</w>",
+    "c a", "ca r</w>",
 ]
 WORDS = ["red", "green", "people", "person", "car"]
 
@@ -56,7 +57,7 @@ def make_vocab():
         vocab[ch] = 64 + i
         vocab[ch + "</w>"] = 320 + i
     for k, merge in enumerate(MERGES):
-        piece = merge.replace(" ", "")
+        piece = merge.replace(" ", "").replace("</w>", "")
         vocab[piece] = 512 + 2 * k
         vocab[piece + "</w>"] = 513 + 2 * k
     return vocab
@@ -64,7 +65,7 @@ def make_vocab():
 
 def bpe(word, ranks):
     """The same algorithm as src/SimpleBPETokenizer.cs Bpe()."""
-    parts = list(word)
+    parts = list(word[:-1]) + [word[-1] + "</w>"]
     while len(parts) > 1:
         pairs = {parts[i] + " " + parts[i + 1] for i in range(len(parts) - 1)}
         known = [p for p in pairs if p in ranks]
@@ -88,9 +89,7 @@ def encode(text, vocab, ranks):
     ids = [START]
     for word in text.lower().split():
         for tok in bpe(word, ranks):
-            if tok + "</w>" in vocab:
-                ids.append(vocab[tok + "</w>"])
-            elif tok in vocab:
+            if tok in vocab:
                 ids.append(vocab[tok])
     ids.append(END)
     return (ids + [0] * SEQ)[:SEQ]
@@ -222,7 +221,7 @@ def main():
     ranks = {m: i + 1 for i, m in enumerate(MERGES)}  # line index in merges.txt
     for word in WORDS:
         pieces = bpe(word, ranks)
-        assert pieces == [word], (word, pieces)
+        assert pieces == [word + "</w>"], (word, pieces)
     assert encode("red", vocab, ranks)[:3] == [START, vocab["red</w>"], END]
     assert max(vocab.values()) < START
 
