@@ -39,9 +39,9 @@ public class WindowsContentManager : MonoBehaviour
         if (!PlayerPrefs.HasKey("InstallLocation"))
             PlayerPrefs.SetString("InstallLocation", Application.persistentDataPath);
 
-        bool allModulesdownloaded = true;
-        foreach(var module in modules) if(!Directory.Exists(Path.Combine(Path.Combine(PlayerPrefs.GetString("InstallLocation"), "SplataraScanModules"), module.folderName))) allModulesdownloaded = false;
-        if (allModulesdownloaded)
+        bool allModulesDownloaded = true;
+        foreach(var module in modules) if(!Directory.Exists(Path.Combine(Path.Combine(PlayerPrefs.GetString("InstallLocation"), "SplataraScanModules"), module.folderName))) allModulesDownloaded = false;
+        if (allModulesDownloaded)
         {
             GameObject.Find("InstallLocation").GetComponent<TMP_InputField>().text = PlayerPrefs.GetString("InstallLocation");
             transform.localScale = Vector3.zero;
@@ -112,7 +112,7 @@ public class WindowsContentManager : MonoBehaviour
 
             if (totalFiles > 0)
             {
-                float prog = ((float)currentMoved / (float)totalFiles) * 100f;
+                float prog = ((float)currentMoved / totalFiles) * 100f;
                 UnityMainThreadDispatcher.Instance().Enqueue(() => {
                     progressBar.currentPercent = prog;
                     progressBar.UpdateUI();
@@ -191,7 +191,7 @@ public class WindowsContentManager : MonoBehaviour
                 if (!totalSize.HasValue)
                     throw new Exception("Server unreachable.");
 
-                currentdown = module.folderName;
+                currentDownload = module.folderName;
 
                 await DownloadSmartAsync(module.link, zipFilePath, totalSize.Value);
 
@@ -220,7 +220,7 @@ public class WindowsContentManager : MonoBehaviour
     #region
 
     public int numberOfChunks = 5;
-    private string currentdown = "";
+    private string currentDownload = "";
 
     private async Task DownloadSmartAsync(string url, string finalZipPath, long totalSize)
     {
@@ -230,7 +230,7 @@ public class WindowsContentManager : MonoBehaviour
         // One chunk or no 206 on a probe falls back to a single stream.
         if (canUseChunks && numberOfChunks > 1)
         {
-            statusText.text = $"Downloading...";
+            statusText.text = "Downloading...";
             await DownloadInChunksAsync(url, finalZipPath, totalSize, numberOfChunks, cts.Token);
         }
         else
@@ -269,11 +269,10 @@ public class WindowsContentManager : MonoBehaviour
 
         for (int i = 0; i < chunks; i++)
         {
-            int partIndex = i; // closure
             long start = i * partSize;
             long end = (i == chunks - 1) ? totalSize - 1 : start + partSize - 1;
 
-            downloadTasks.Add(DownloadPart(url, tempFolder, start, end, partIndex, progressArray, totalSize, token));
+            downloadTasks.Add(DownloadPart(url, tempFolder, start, end, i, progressArray, totalSize, token));
         }
 
         // All parts must finish before merging; any failed part faults this await and no merge
@@ -368,7 +367,7 @@ public class WindowsContentManager : MonoBehaviour
             progressBar.currentPercent = percent;
             progressBar.UpdateUI();
             // Integer division shows whole mebibytes, e.g. 5,500,000 bytes shows as 5.
-            statusText.text = "Downloading " + currentdown + $" : {percent:F1}% ({current / 1024 / 1024} Mo)";
+            statusText.text = "Downloading " + currentDownload + $" : {percent:F1}% ({current / 1024 / 1024} Mo)";
         });
 
     }
