@@ -233,7 +233,7 @@ namespace Obnelin
                         cent[i] = val;
                     }
                 }
-                // Sorting keeps cent ascending, which both the early break above and FN rely on;
+                // Sorting keeps cent ascending, which both the early break above and FindNearest rely on;
                 // codebook indices in the textures refer to this sorted order.
                 Array.Sort(cent);
                 if (moved < 0.0001f) break;
@@ -241,7 +241,7 @@ namespace Obnelin
             return cent;
         }
 
-        private byte FN(float v, float[] c) {
+        private byte FindNearest(float v, float[] c) {
             int i = 0; float d = float.MaxValue;
             for (int k = 0; k < c.Length; k++) {
                 float e = Math.Abs(v - c[k]);
@@ -262,7 +262,7 @@ namespace Obnelin
             Color32[] p = new Color32[tp];
             Parallel.For(0, n, i => { 
                 // Alpha is stored linearly, clamped to 0..1; for example 0.5 becomes byte 127.
-                p[i] = new Color32(FN(c[i].x, cb), FN(c[i].y, cb), FN(c[i].z, cb), (byte)(Mathf.Clamp01(c[i].w) * 255)); 
+                p[i] = new Color32(FindNearest(c[i].x, cb), FindNearest(c[i].y, cb), FindNearest(c[i].z, cb), (byte)(Mathf.Clamp01(c[i].w) * 255)); 
             });
             WriteTexture(z, "sh0.webp", p, w, h);
             return cb;
@@ -282,9 +282,9 @@ namespace Obnelin
             Color32[] p = new Color32[tp];
             Parallel.For(0, n, i => { 
                 p[i] = new Color32(
-                    FN(Mathf.Log(Mathf.Max(s[i].x, 1e-6f)), cb), 
-                    FN(Mathf.Log(Mathf.Max(s[i].y, 1e-6f)), cb), 
-                    FN(Mathf.Log(Mathf.Max(s[i].z, 1e-6f)), cb), 
+                    FindNearest(Mathf.Log(Mathf.Max(s[i].x, 1e-6f)), cb), 
+                    FindNearest(Mathf.Log(Mathf.Max(s[i].y, 1e-6f)), cb), 
+                    FindNearest(Mathf.Log(Mathf.Max(s[i].z, 1e-6f)), cb), 
                     255); 
             });
             WriteTexture(z, "scales.webp", p, w, h);
@@ -383,12 +383,12 @@ namespace Obnelin
         private ulong EncodeMorton3(uint x, uint y, uint z) {
             // x takes bit 0, y bit 1 and z bit 2 of each 3-bit group, so the code sorts in
             // Z-order.
-            return SB(x) | (SB(y) << 1) | (SB(z) << 2);
+            return Part1By2(x) | (Part1By2(y) << 1) | (Part1By2(z) << 2);
         }
         
         // "Part 1 By 2" : Écarte les 10 bits pour qu'ils occupent une place tous les 3 bits.
         // Les bits sont valides jusqu'à l'index (10-1)*3 = 27. Les bits 28+ restent à 0.
-        private ulong SB(uint a) {
+        private ulong Part1By2(uint a) {
             ulong x = a & 0x3FF; // On s'assure de ne prendre que 10 bits (0-1023)
             
             // Masques standards pour écarter les bits
