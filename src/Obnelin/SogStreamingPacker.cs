@@ -104,11 +104,10 @@ namespace Obnelin
                 Debug.Log($"[Packer] Traitement de {orderedLodFiles.Count} niveaux de LOD (basé sur l'ordre de la liste)...");
                 List<Splat> globalPoints = new List<Splat>();
 
-                for (int lodIdx = 0; lodIdx < orderedLodFiles.Count; lodIdx++)
+                // On utilise l'index de la liste comme niveau de LOD officiel (0, 1, 2...)
+                for (int lodLevel = 0; lodLevel < orderedLodFiles.Count; lodLevel++)
                 {
-                    string path = orderedLodFiles[lodIdx];
-                    // On utilise l'index de la liste comme niveau de LOD officiel (0, 1, 2...)
-                    int lodLevel = lodIdx; 
+                    string path = orderedLodFiles[lodLevel];
                     Debug.Log($"[Packer] Lecture LOD {lodLevel} : {Path.GetFileName(path)}...");
                     
                     List<Splat> pointsFromThisFile = ReadAndDequantize(path, lodLevel);
@@ -191,7 +190,7 @@ namespace Obnelin
                     // The array is pre-sized so Parallel.For can write each index independently
                     // without locking. meta.count must not exceed the texture pixel count, or
                     // pU[i] and the other pixel arrays throw.
-                    SogStreamingPacker.Splat[] temp = new SogStreamingPacker.Splat[meta.count];
+                    Splat[] temp = new Splat[meta.count];
                     System.Threading.Tasks.Parallel.For(0, meta.count, i =>
                     {
                         // Positions are 16-bit per axis, split across two textures: means_u holds
@@ -436,15 +435,15 @@ namespace Obnelin
                 DestroyImmediate(t); 
             }
 
-            private static Color32 QPos(Vector3 v, Vector3 n, Vector3 x, bool l) { 
-                float sx = Mathf.Clamp01((v.x - n.x) / (x.x - n.x)); 
-                float sy = Mathf.Clamp01((v.y - n.y) / (x.y - n.y)); 
-                float sz = Mathf.Clamp01((v.z - n.z) / (x.z - n.z)); 
+            private static Color32 QPos(Vector3 v, Vector3 min, Vector3 max, bool low) { 
+                float sx = Mathf.Clamp01((v.x - min.x) / (max.x - min.x)); 
+                float sy = Mathf.Clamp01((v.y - min.y) / (max.y - min.y)); 
+                float sz = Mathf.Clamp01((v.z - min.z) / (max.z - min.z)); 
                 // A value of 65535 is the top of the range, so ix>>8 becomes 255 and ix&255
-                // becomes 255. When an axis has zero extent, (x-n) is 0/0 = NaN, and the result
+                // becomes 255. When an axis has zero extent, (max-min) is 0/0 = NaN, and the result
                 // depends on how NaN is clamped and cast.
                 int ix = (int)(sx * 65535), iy = (int)(sy * 65535), iz = (int)(sz * 65535); 
-                return l ? new Color32((byte)(ix & 255), (byte)(iy & 255), (byte)(iz & 255), 255) : new Color32((byte)(ix >> 8), (byte)(iy >> 8), (byte)(iz >> 8), 255); 
+                return low ? new Color32((byte)(ix & 255), (byte)(iy & 255), (byte)(iz & 255), 255) : new Color32((byte)(ix >> 8), (byte)(iy >> 8), (byte)(iz >> 8), 255); 
             }
         }
 
