@@ -1081,7 +1081,7 @@ public class ColmapLoader : MonoBehaviour
                 if (frameIdx % 15 == 0 && watcher && watcher.loadingBar) // Tous les 15 frames
                 {
                     // Progression de l'extraction
-                    watcher.loadingBar.currentPercent = ((float)fs.Position / (float)fs.Length) * 100f;
+                    watcher.loadingBar.currentPercent = ((float)fs.Position / fs.Length) * 100f;
                     watcher.loadingBar.UpdateUI(); 
                     yield return null; // On laisse respirer l'Unity pour qu'il ne crash pas
                 }
@@ -1180,8 +1180,8 @@ public class ColmapLoader : MonoBehaviour
 
             // COLMAP writes the quaternion as QW QX QY QZ, while Unity's constructor takes (x, y,
             // z, w), so p[1] is moved to the last argument.
-            Quaternion q = new Quaternion(float.Parse(p[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(p[3], System.Globalization.CultureInfo.InvariantCulture), float.Parse(p[4], System.Globalization.CultureInfo.InvariantCulture), float.Parse(p[1], System.Globalization.CultureInfo.InvariantCulture));
-            Vector3 t = new Vector3(float.Parse(p[5], System.Globalization.CultureInfo.InvariantCulture), float.Parse(p[6], System.Globalization.CultureInfo.InvariantCulture), float.Parse(p[7], System.Globalization.CultureInfo.InvariantCulture));
+            Quaternion q = new Quaternion(float.Parse(p[2], CultureInfo.InvariantCulture), float.Parse(p[3], CultureInfo.InvariantCulture), float.Parse(p[4], CultureInfo.InvariantCulture), float.Parse(p[1], CultureInfo.InvariantCulture));
+            Vector3 t = new Vector3(float.Parse(p[5], CultureInfo.InvariantCulture), float.Parse(p[6], CultureInfo.InvariantCulture), float.Parse(p[7], CultureInfo.InvariantCulture));
 
             Matrix4x4 rot = Matrix4x4.Rotate(q);
             // Camera centre in world space is -R^T * t, since COLMAP stores the world-to-camera

@@ -226,7 +226,7 @@ public class GPUPicker : MonoBehaviour
             shader.SetFloat("Threshold",                clickRadius);
 
             // 64 must match the kernel's thread-group size. Example: 1000 points gives 16 groups.
-            int groups = Mathf.CeilToInt(countToUse / (float)64);
+            int groups = Mathf.CeilToInt(countToUse / 64f);
             shader.Dispatch(kernel, groups, 1, 1);
 
             ComputeBuffer.CopyCount(candidateBuffer, countBuffer, 0);
