@@ -42,12 +42,11 @@ public class GsplatEditor : MonoBehaviour
 
         if (mouse == null || keyboard == null) return;
 
-        // Despite the name this reads Shift. Shift+press starts the box, and Ctrl held at release
-        // makes it additive.
-        bool ctrlPressed = keyboard.shiftKey.isPressed;
+        // Shift+press starts the box, and Ctrl held at release makes it additive.
+        bool shiftPressed = keyboard.shiftKey.isPressed;
 
         // --- SÉLECTION PAR BOÎTE (MAINTENIR SHIFT + GLISSER, CTRL AU RELÂCHEMENT POUR AJOUTER) ---
-        if (mouse.leftButton.wasPressedThisFrame && ctrlPressed)
+        if (mouse.leftButton.wasPressedThisFrame && shiftPressed)
         {
             isSelecting = true;
             mouseStartPos = mouse.position.ReadValue();
