@@ -5,7 +5,6 @@ using UnityEngine.UI;
 
 public class CameraThumbnail : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 {
-    private int frustrum;
     public void OnPointerEnter(PointerEventData eventData)
     {
         // Le frustum de la même image du même scan ; aucun si l'image n'en a pas.

@@ -37,7 +37,6 @@ public class GsplatExporter : MonoBehaviour
         Vector4[] colors = GsplatEditor.UntintedColors(renderer);
         Vector3[] scales = renderer.GetScales();
         Vector4[] rotations = renderer.GetRotations();
-        renderer.GetSHs();
 
         try
         {

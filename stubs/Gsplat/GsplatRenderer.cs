@@ -16,7 +16,6 @@ namespace Gsplat
         public Vector4[] GetColors() => colors;
         public Vector3[] GetScales() => scales;
         public Vector4[] GetRotations() => rotations;
-        public Vector3[] GetSHs() => new Vector3[0];
         public void UpdateGPUData() { }
         public void UpdateRuntimeData(Vector3[] pos, Vector4[] col, Vector3[] scl, Vector4[] rot, uint count)
         {
