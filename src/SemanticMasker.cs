@@ -194,11 +194,9 @@ public class SemanticMasker : MonoBehaviour
 					// Les sorties lues par PeekOutput appartiennent au worker : on ne les libère pas.
 					var pMasks = _decoderWorker.PeekOutput("pred_masks") as Tensor<float>;
                     var pLogits = _decoderWorker.PeekOutput("pred_logits") as Tensor<float>;
-                    {
-                        float[] logits = pLogits.DownloadToArray();
-                        float[] masksData = pMasks.DownloadToArray();
-                        AccumulateMasks(logits, masksData, accumulatedMasks);
-                    }
+                    float[] logits = pLogits.DownloadToArray();
+                    float[] masksData = pMasks.DownloadToArray();
+                    AccumulateMasks(logits, masksData, accumulatedMasks);
                 }
             }
             return GenerateMaskedTexture(originalTexture, accumulatedMasks);
