@@ -269,13 +269,8 @@ public class ColmapAlignerRobust : MonoBehaviour
     {
         if (!File.Exists(inPath)) return;
         
-        // Translation, rotation and scale come from a TRS matrix, so lossyScale reads back the
-        // uniform scale.
-        Vector3 trans = mat.GetColumn(3);
-
+        // The matrix is a TRS, so its rotation reads back without the uniform scale.
         Quaternion rot = mat.rotation;
-
-        Vector3 scale = mat.lossyScale;
 
         using(StreamReader sr = new StreamReader(inPath))
         using(StreamWriter sw = new StreamWriter(outPath))
@@ -308,22 +303,22 @@ public class ColmapAlignerRobust : MonoBehaviour
                 Quaternion qCamInv = Quaternion.Inverse(qCam);
                 // Inverts world-to-camera to camera-to-world, giving the camera centre in world
                 // space.
-                Vector3 tCamInv = -(qCamInv * tCam);
+                Vector3 center = -(qCamInv * tCam);
 
-                Vector3 tCamInv2 = mat.MultiplyPoint3x4(tCamInv);
+                Vector3 alignedCenter = mat.MultiplyPoint3x4(center);
                 // Rotation is composed without scale, so the output quaternion stays unit length;
                 // scale is applied only through the centre.
-                Quaternion qCamInv2 = Quaternion.Inverse(rot * qCamInv);
+                Quaternion alignedQCam = Quaternion.Inverse(rot * qCamInv);
                 // Rebuilds world-to-camera translation from the moved centre, t' = -R' C'.
-                Vector3 tCam2 = - (qCamInv2 * tCamInv2);
+                Vector3 alignedTCam = - (alignedQCam * alignedCenter);
 
-                p[1] = qCamInv2.w.ToString("F6", CultureInfo.InvariantCulture);
-                p[2] = qCamInv2.x.ToString("F6", CultureInfo.InvariantCulture);
-                p[3] = qCamInv2.y.ToString("F6", CultureInfo.InvariantCulture);
-                p[4] = qCamInv2.z.ToString("F6", CultureInfo.InvariantCulture);
-                p[5] = tCam2.x.ToString("F6", CultureInfo.InvariantCulture);
-                p[6] = tCam2.y.ToString("F6", CultureInfo.InvariantCulture);
-                p[7] = tCam2.z.ToString("F6", CultureInfo.InvariantCulture);
+                p[1] = alignedQCam.w.ToString("F6", CultureInfo.InvariantCulture);
+                p[2] = alignedQCam.x.ToString("F6", CultureInfo.InvariantCulture);
+                p[3] = alignedQCam.y.ToString("F6", CultureInfo.InvariantCulture);
+                p[4] = alignedQCam.z.ToString("F6", CultureInfo.InvariantCulture);
+                p[5] = alignedTCam.x.ToString("F6", CultureInfo.InvariantCulture);
+                p[6] = alignedTCam.y.ToString("F6", CultureInfo.InvariantCulture);
+                p[7] = alignedTCam.z.ToString("F6", CultureInfo.InvariantCulture);
 
                 sw.WriteLine(string.Join(" ", p));
 
