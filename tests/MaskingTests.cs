@@ -6,7 +6,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>AI masking (job 9) and the automatic pipeline after it (job 10), with the tiny
+/// <summary>AI masking and the automatic pipeline after it, with the tiny
 /// stand-in models of tests/models: prompt "red" masks the red square at the top left of
 /// MakeScan's images; instance 1 is the green stripes (x % 8 == 7).</summary>
 public class MaskingTests
