@@ -11,7 +11,7 @@ public class LodListBehaviour : MonoBehaviour
     public GameObject LODPrefab;
     public Transform content;
 
-    [DllImport("comdlg32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [DllImport("comdlg32.dll", SetLastError = true, CharSet = CharSet.Auto)]
     static extern bool GetOpenFileName([In, Out] ref OpenFileName ofn);
 
     public void RemoveLOD(GameObject lod)
