@@ -867,14 +867,12 @@ public class ColmapLoader : MonoBehaviour
             previewRawImage.texture = null;
         }
 
-        byte[] bytes = null;
-
         showDatasetSample.GetComponent<RawImage>().color = Color.black;
 
         // 2. Lecture Disque en Thread
         var task = System.Threading.Tasks.Task.Run(() => { try { return File.ReadAllBytes(path); } catch { return null; } });
         while (!task.IsCompleted) yield return null;
-        bytes = task.Result;
+        byte[] bytes = task.Result;
 
         if (bytes != null && bytes.Length > 0)
         {
