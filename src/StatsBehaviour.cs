@@ -15,7 +15,7 @@ public class StatsBehaviour : MonoBehaviour
         private float timeleft; 
         private float currentFPS; 
         private float averageFPS;
-        private int frameCount;
+        private int intervalCount;
 
         void Start()
         {
@@ -41,8 +41,8 @@ public class StatsBehaviour : MonoBehaviour
                 {
                     // Running mean over all intervals since start, e.g. an average of 60 after 2
                     // intervals plus a new 30 gives 50.
-                    averageFPS = ((averageFPS * frameCount) + currentFPS) / (frameCount + 1);
-                    frameCount++;
+                    averageFPS = ((averageFPS * intervalCount) + currentFPS) / (intervalCount + 1);
+                    intervalCount++;
                     FPSCount.text = string.Format("FPS: {0:F1}\nAvg: {1:F1}", currentFPS, averageFPS);
                 }
                 else
