@@ -125,8 +125,8 @@ public class GPUPicker : MonoBehaviour
     // --- MÉTHODE MAINTENANT PUBLIQUE POUR LE SECOND BOUTON ---
     public void ClearMeasurement()
     {
-        if (startMarker) { Destroy(startMarker.GetComponent<Renderer>().material); Destroy(startMarker); }
-        if (endMarker) { Destroy(endMarker.GetComponent<Renderer>().material); Destroy(endMarker); }
+        DestroyMarker(startMarker);
+        DestroyMarker(endMarker);
         if (lineRenderer != null) lineRenderer.positionCount = 0;
         if (resultText) resultText.text = "";
         // Resetting this makes the next hit start a new measurement instead of completing an old
@@ -272,9 +272,8 @@ public class GPUPicker : MonoBehaviour
         // placed.
         if (!waitingForSecondPoint)
         {
-            // Each marker owns its material copy (see CreateMarker), destroyed with it.
-            if (startMarker) { Destroy(startMarker.GetComponent<Renderer>().material); Destroy(startMarker); }
-            if (endMarker) { Destroy(endMarker.GetComponent<Renderer>().material); Destroy(endMarker); }
+            DestroyMarker(startMarker);
+            DestroyMarker(endMarker);
             
             // --- INITIALISATION DU TEXTE À ZÉRO AU PREMIER CLIC ---
             if (resultText) resultText.text = "0.000 m";
@@ -304,6 +303,12 @@ public class GPUPicker : MonoBehaviour
             }
             waitingForSecondPoint = false;
         }
+    }
+
+    // Each marker owns its material copy (see CreateMarker), destroyed with it.
+    private void DestroyMarker(GameObject marker)
+    {
+        if (marker) { Destroy(marker.GetComponent<Renderer>().material); Destroy(marker); }
     }
 
     private GameObject CreateMarker(Vector3 p, Color c)
