@@ -80,8 +80,9 @@ public class ColmapFinalSequentialMerger : MonoBehaviour
                     // Si l'image n'a pas été revalidée, on garde ses infos brutes telles quelles
                     posLine = line;
                     // A following pose line (.png or .jpg) means this image has no points line.
-                    pointsLine = (i + 1 < rawLines.Length && !rawLines[i + 1].Contains(".png") && !rawLines[i + 1].Contains(".jpg")) ? rawLines[i + 1] : "";
-                    if (i + 1 < rawLines.Length && !rawLines[i + 1].Contains(".png") && !rawLines[i + 1].Contains(".jpg")) i++;
+                    bool hasPointsLine = i + 1 < rawLines.Length && !rawLines[i + 1].Contains(".png") && !rawLines[i + 1].Contains(".jpg");
+                    pointsLine = hasPointsLine ? rawLines[i + 1] : "";
+                    if (hasPointsLine) i++;
                 }
 
                 // Remplacement propre de l'ID en début de ligne par le compteur séquentiel
